@@ -1,0 +1,87 @@
+/*
+ * Builds a cashier name from the user's last and first names that fits a register field of
+ * cashierLength characters. It falls back to the login name when both parts are empty or when any
+ * step throws.
+ */
+using System;
+using System.Runtime.CompilerServices;
+using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.Users;
+
+namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
+{
+    internal static class GetFullCashierNameExtension
+    {
+        /// <summary>
+        /// Static helper, not an extension method: call it as GetFullCashierName(user, length).
+        /// </summary>
+        public static string GetFullCashierName(
+            IUser cashier,
+            int cashierLength
+            )
+        {
+            string cashierLogin = "";
+            try
+            {
+                UserFullName cashierFullName = PluginContext.Operations.GetUserFullName(cashier);
+
+                string firstName = "";
+                string lastName = "";
+
+                // A null name part becomes an empty string, so the length arithmetic below never
+                // sees null.
+                if (cashierFullName.LastName != null) lastName = cashierFullName.LastName;
+                if (cashierFullName.FirstName != null) firstName = cashierFullName.FirstName;
+
+                if (lastName.Length > 0 || firstName.Length > 0)
+                {
+                    // The full "last first" form is used when it fits, the separating space
+                    // included. Example: cashierLength 20, last name of 6 chars and first name of
+                    // 4: 6+4+1=11 ≤ 20, giving an 11-char result.
+                    if (lastName.Length + firstName.Length + 1 <= cashierLength)
+                    {
+                        cashierLogin = lastName + " " + firstName;
+                    }
+                    else if (lastName.Length + firstName.Length + 1 > cashierLength)
+                    {
+                        // A last name of exactly cashierLength-3 chars leaves room for a space and
+                        // a first initial. Example: cashierLength 10, last name of 7 chars gives
+                        // 7+1+1=9 chars.
+                        if (lastName.Length == (cashierLength - 3))
+                        {
+                            cashierLogin = lastName + " " + firstName.Substring(0, 1);
+                        }
+                        else if ((lastName.Length > (cashierLength - 3)) && (lastName.Length < cashierLength))
+                        {
+                            cashierLogin = lastName;
+                        }
+                        else
+                        {
+                            // Otherwise the result is the first cashierLength-1 characters of the
+                            // last name, for example 9 chars when cashierLength is 10.
+                            cashierLogin = lastName.Substring(0, cashierLength - 1);
+                        }
+                    }
+                }
+                else
+                {
+                    cashierLogin = cashier.Name;
+                }
+            }
+            catch (Exception error)
+            {
+                LogException(error);
+                PluginContext.Log.Error("Error get full cashier name: " + cashierLogin);
+                cashierLogin = cashier.Name;
+                PluginContext.Log.Info("Using Cashier Login: " + cashierLogin);
+            }
+
+            return cashierLogin;
+        }
+
+        private static void LogException(Exception ex, [CallerMemberName] string methodName = null)
+        {
+            PluginContext.Log.Error($"{methodName} fault", ex);
+        }
+    }
+}

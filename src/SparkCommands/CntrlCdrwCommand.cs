@@ -1,0 +1,10 @@
+using System.Xml.Serialization;
+
+namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
+{
+	[XmlRoot(ElementName = "CntrlCdrw")]
+	public class CntrlCdrwCommand
+	{
+		public CntrlCdrwCommand() { }
+	}
+}
