@@ -49,7 +49,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
     using MeasureUnitExtension = Extensions.MeasureUnitExtension;
     using Orders = OrdersStorage.Orders;
     using RoundingType = Enums.RoundingType;
-    using SparkContext = PluginHelpers.SparkContext;
+    using static PluginHelpers;
     using KktRcErrorException = Exceptions.SparkService.KktRcErrorException;
     using RcErrorException = Exceptions.SparkService.RcErrorException;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using Resto.Front.Api.Spark130.FFD12.Plugin.Enums;
-using Resto.Front.Api.Spark130.FFD12.Plugin.Devices;
 using Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands;
-using Resto.Front.Api.Spark130.FFD12.Plugin.Utils;
 
 namespace Resto.Front.Api.Spark130.FFD12.Plugin
 {

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Runtime.InteropServices;
-using Resto.Front.Api.Spark130.FFD12.Plugin.Devices;
 
 #pragma warning disable 169
 #pragma warning disable 618

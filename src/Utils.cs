@@ -1,5 +1,4 @@
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Data.View.Selectors;
 using System;
 using System.Text;
 using System.Linq;

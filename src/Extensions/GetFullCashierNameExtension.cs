@@ -13,11 +13,12 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
     internal static class GetFullCashierNameExtension
     {
         /// <summary>
-        /// Static helper, not an extension method: call it as GetFullCashierName(user, length).
+        /// Called as cashier.GetFullCashierName(); the length defaults to the 64 characters of the
+        /// cashier tag 1021.
         /// </summary>
         public static string GetFullCashierName(
-            IUser cashier,
-            int cashierLength
+            this IUser cashier,
+            int cashierLength = 64
             )
         {
             string cashierLogin = "";

@@ -9,7 +9,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
 {
     internal static class MeasureUnitExtension
     {
-        public static int MeasureUnitToRegister(IProduct currentProduct)
+        public static int MeasureUnitToRegister(this IProduct currentProduct)
         {
             // Names are compared exactly and case-sensitively; an unlisted or differently written
             // unit gets 0, the same code as the first case.

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Resto.Front.Api.Data.Device.Printers;
 
 namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
 {
