@@ -148,8 +148,8 @@ namespace Resto.Front.Api.Data.Device.Tasks
         public string SettlementAddress { get; set; }
         public string SettlementPlace { get; set; }
         public CustomerDetailsInfo CustomerDetailsInfo { get; set; }
-        public Document TextBeforeCheque { get; set; }
-        public Document TextAfterCheque { get; set; }
+        public Document TextBeforeCheque { get; set; } = new Document { Markup = new XElement("doc") };
+        public Document TextAfterCheque { get; set; } = new Document { Markup = new XElement("doc") };
     }
 
     public class Ffd11CorrectionTask : ChequeTaskBase
