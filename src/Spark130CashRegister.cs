@@ -2211,7 +2211,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 if (!useTextBlocks)
                 {
                     PrintTextInternal(
-                                textToPrint, false);
+                                textToPrint, false, false, true);
                 }
                 else
                 {
@@ -2320,7 +2320,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 yield break;
             }
 
-            var regComplexOpen = new Regex(@"(<htmltext\b[^>]*>.*?</htmltext>)|(<f\d>.*?<\/f\d>)|(<barcode.*?\/>)|(<qrcode.*?<\/qrcode>)|(<papercut\s*\/?>)|(<bell\s*\/?>)", RegexOptions.Singleline);
+            var regComplexOpen = new Regex(@"(<htmltext\b[^>]*>.*?</htmltext>)|(<f\d>.*?<\/f\d>)|(<barcode.*?<\/barcode>)|(<qrcode.*?<\/qrcode>)|(<papercut\s*\/?>)|(<bell\s*\/?>)", RegexOptions.Singleline);
             var complexBlocksStings = regComplexOpen.Matches(regDoc.Groups[1].Value);
 
             string currentTagType = null;
@@ -2576,8 +2576,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 // Regex patterns: lines starting with "<bell" or "<logo" are skipped, as are lines
                 // containing any doc tag.
                 var needRemoveSimbolsBinds = new List<String>{
-                    "^<bell",
-                    "^<logo",
+                    @"^\s*<bell",
+                    @"^\s*<logo",
                     "<doc>",
                     "</doc",
                     "<doc />",
@@ -2809,7 +2809,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
 
                     // A pulse line opens the drawer and prints nothing.
-                    regPattern = @"^<pulse";
+                    regPattern = @"^\s*<pulse";
                     var match = Regex.Match(line, regPattern);
                     if (match.Success)
                     {
@@ -3175,6 +3175,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 else if (task.CommandCode == "CancelFD")
                 {
                     var cancelFD = _spark.CancelFD();
+                    _nonFiscalDocumentOpened = false;
                     LogInfo($"DirectIo CancelFD Ok", true, Operation);
 
                     var data = new Dictionary<string, string>
