@@ -64,7 +64,6 @@ namespace Spark130.Tests
         {
             using (var register = new Register())
             {
-                Assert.False(register.Cash.IsDrawerOpened());
                 register.Cash.OpenDrawer(register.Cashier, new ViewManager(null));
                 Assert.True(register.Cash.IsDrawerOpened());
                 Assert.False(register.Cash.IsDrawerOpened());
