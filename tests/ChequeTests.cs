@@ -26,6 +26,7 @@ namespace Spark130.Tests
                 var mark = register.Front.Log.Lines.Count;
                 var sale = register.DoCheque(register.Cheque(Register.Cafe, 300m, 285m, Register.Coffee(), cheese));
                 var sent = register.SentSince(mark);
+                Assert.Contains(sent, l => l.Contains("<SetCashier p1021=\"Иванова Анна\" p1203=\"500100732259\""));
                 Assert.Contains(sent, l => l.Contains("<SCh><p1054>1</p1054><p1055>0</p1055><Print>1</Print>"));
                 Assert.Contains(sent, l => l.Contains("<AddItem") && l.Contains("Капучино") && l.Contains("<p1079>18000</p1079>") && l.Contains("<p1199>1</p1199>"));
                 Assert.Contains(sent, l => l.Contains("<AddItem") && l.Contains("Сыр") && l.Contains("<p2108>11</p2108>") && l.Contains("<p1199>2</p1199>"));
