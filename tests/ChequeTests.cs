@@ -84,7 +84,7 @@ namespace Spark130.Tests
                 milk.Ffd12.MarkingCode = "0104600439931256215zZ7J4eG0n4Jy\u001d91EE06\u001d92dGVzdA==";
                 var mark = register.Front.Log.Lines.Count;
                 register.DoCheque(register.Cheque(Register.Cafe, 360m, 0m, milk));
-                var order = register.SentSince(mark).Select(l => l.Substring("INFO SparkService: –> <".Length).Split(' ', '>')[0]).ToList();
+                var order = register.SentSince(mark).Select(l => l.Substring(1).Split(' ', '>')[0]).ToList();
                 var item = order.IndexOf("AddItem");
                 Assert.Equal(new[] { "AddItemMark", "GetTestReqKM", "SaveItemMark", "AddItemMarkA" }, order.Skip(item - 4).Take(4));
                 Assert.Contains(register.Front.Log.Lines.Skip(mark), l => l.StartsWith("INFO SparkService: <– [0] – <AddItemMarkA RC=\"0\""));

@@ -14,7 +14,7 @@ namespace Spark130.Tests
         private static Ffd11CorrectionTask Correction(Guid order, decimal cash, decimal card, params ChequeSale[] sales) => new Ffd11CorrectionTask
         {
             OrderId = order, DocumentDate = "2024-05-14", DocumentNumber = "12", Sales = sales.ToList(), CashPayment = cash,
-            CardPayments = card == 0m ? new List<ChequeCardPayment>() : new List<ChequeCardPayment> { new ChequeCardPayment { Sum = card } }
+            CardPayments = Register.Card(card)
         };
 
         private static ChequeSale MarkedCoffee(string code)
@@ -26,10 +26,6 @@ namespace Spark130.Tests
 
         private static CashRegisterResult Correct(Register register, Ffd11CorrectionTask task)
             => register.Ffd.DoFfd11Correction(task, register.Cashier, new ViewManager(null));
-
-        /// <summary>The commands sent since the mark, without the log prefix.</summary>
-        private static List<string> Sent(Register register, int mark)
-            => register.SentSince(mark).Select(l => l.Substring("INFO SparkService: –> ".Length)).ToList();
 
         /// <summary>The marked coffee's code is checked, saved and attached with its state before its item.</summary>
         private static void MarkedBeforeItsItem(List<string> sent, string state)
@@ -55,7 +51,7 @@ namespace Spark130.Tests
                 task.AdditionalChequeAttribute = "12-A";
                 var mark = register.Front.Log.Lines.Count;
                 var result = Correct(register, task);
-                var sent = Sent(register, mark);
+                var sent = register.SentSince(mark);
 
                 Assert.Contains("<SetCashier p1021=\"Иванова Анна\" p1203=\"500100732259\" keep=\"0\" />", sent);
                 // The registration holds address and place, so the settings' are not sent.
@@ -86,7 +82,7 @@ namespace Spark130.Tests
                     task.IsRefund = true;
                     var mark = register.Front.Log.Lines.Count;
                     Assert.NotNull(Correct(register, task).DocumentSign);
-                    var sent = Sent(register, mark);
+                    var sent = register.SentSince(mark);
                     Assert.Contains($"<SCorB Print=\"{print}\"><p1054>2</p1054><p1055>0</p1055><p1173>0</p1173><p1174><p1178>2024-05-14</p1178></p1174></SCorB>", sent);
                     MarkedBeforeItsItem(sent, "3");
                     Assert.Contains("<ECorB><p1031>36000</p1031><p1081>0</p1081><p1215>0</p1215><p1216>0</p1216><p1217>0</p1217></ECorB>", sent);
@@ -105,13 +101,13 @@ namespace Spark130.Tests
                 var mark = register.Front.Log.Lines.Count;
                 var error = Assert.Throws<DeviceException>(() => Correct(register, Correction(Register.Cafe, 585m, 0m, MarkedCoffee("04600439931256ABC"), Register.Cheese250())));
                 Assert.StartsWith("Ошибка оформления фиск. документа коррекции: ", error.Message);
-                var sent = Sent(register, mark);
+                var sent = register.SentSince(mark);
                 Assert.Contains(sent, l => l.StartsWith("<AddItemMarkA>"));
                 Assert.DoesNotContain(sent, l => l.StartsWith("<AddItem>") || l.StartsWith("<ECorB>"));
 
                 mark = register.Front.Log.Lines.Count;
                 Correct(register, Correction(Register.Cafe, 225m, 0m, Register.Cheese250()));
-                Assert.Equal(new[] { "<GetDocStat />", "<CancelFD />" }, Sent(register, mark).Take(2));
+                Assert.Equal(new[] { "<GetDocStat />", "<CancelFD />" }, register.SentSince(mark).Take(2));
                 Assert.Contains(register.Front.Log.Lines.Skip(mark), l => l.Contains("<CORR COUNT=\"1\"><INCOME COUNT=\"1\" TOTAL=\"22500\"/>"));
             }
         }

@@ -22,7 +22,7 @@ namespace Spark130.Tests
             var mark = register.Front.Log.Lines.Count;
             register.Cash.PrintText(new PrintTextTask { Document = new Document { Markup = XElement.Parse(markup) } }, register.Cashier, new ViewManager(null));
             // The commands that change the register, without the state reads (Get*).
-            return register.SentSince(mark).Select(l => l.Substring("INFO SparkService: –> ".Length)).Where(c => !c.StartsWith("<Get")).ToArray();
+            return register.SentSince(mark).Where(c => !c.StartsWith("<Get")).ToArray();
         }
 
         [Fact]

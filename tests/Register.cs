@@ -73,7 +73,14 @@ namespace Spark130.Tests
         public string DataFolder => dataFolder;
 
         /// <summary>The XML commands SparkService sent since the mark.</summary>
-        public List<string> SentSince(int mark) => Front.Log.Lines.Skip(mark).Where(l => l.StartsWith("INFO SparkService: –> ")).ToList();
+        public List<string> SentSince(int mark) => Front.Log.Lines.Skip(mark)
+            .Where(l => l.StartsWith(SentPrefix)).Select(l => l.Substring(SentPrefix.Length)).ToList();
+
+        private const string SentPrefix = "INFO SparkService: –> ";
+
+        /// <summary>A card payment of the sum, or none.</summary>
+        public static List<ChequeCardPayment> Card(decimal sum)
+            => sum == 0m ? new List<ChequeCardPayment>() : new List<ChequeCardPayment> { new ChequeCardPayment { Sum = sum } };
 
         /// <summary>Two cups of coffee, 360.00 at VAT 20%.</summary>
         public static ChequeSale Coffee() => new ChequeSale
@@ -96,8 +103,7 @@ namespace Spark130.Tests
         {
             OrderId = order, OrderNumber = order == Cafe ? 57 : 58, TableNumber = 4, CashierId = Cashier.Id,
             CashierName = Cashier.Name, CashierTaxpayerId = Cashier.TaxpayerId, Sales = sales.ToList(), CashPayment = cash,
-            CardPayments = card == 0m ? new List<ChequeCardPayment>() : new List<ChequeCardPayment> { new ChequeCardPayment { Sum = card } },
-            ResultSum = cash + card
+            CardPayments = Card(card), ResultSum = cash + card
         };
 
         public CashRegisterResult DoCheque(ChequeTask task, params bool[] answers)
