@@ -2,8 +2,9 @@
  * SparkLib.c - a stand-in for the native SparkLib.dll and the Spark-130-F fiscal register behind
  * it, built as libSparkLib.so for the tests and the start program. It is not a device driver: no
  * device, port or network is touched. One register lives in this process's memory and answers
- * every XML command that the plugin's SparkService sends, from its own state and the command's
- * input, in the shape the plugin's *Result classes read (src/SparkCommands).
+ * the XML commands that the plugin's jobs send through its SparkService, from its own state and
+ * the command's input, in the shape the plugin's *Result classes read (src/SparkCommands). Any
+ * other command is answered RC 0x63 (unknown command).
  *
  * Calls (cdecl, UTF-8 strings, answer written NUL-terminated into the caller's buffer, whose
  * capacity comes in *responseLength and whose used length goes back there):
@@ -110,12 +111,6 @@ enum { KKT_PAPER_OUT = 500, KKT_COVER_OPEN = 501, KKT_OFFLINE = 502, KKT_NEAR_EN
 #define FW_VERSION "1.0-stand-in"
 #define DEVICE_ID "SparkLib stand-in"
 
-/* VAT rates by p1199 id 1..12, as the plugin's factory lists them. */
-static const struct { int rate; const char *name; } VAT[13] = {
-    {0, ""},           {20, "НДС 20%"},   {10, "НДС 10%"},  {20, "НДС 20/120"}, {10, "НДС 10/110"},
-    {0, "НДС 0%"},     {0, "Без НДС"},    {5, "НДС 5%"},    {7, "НДС 7%"},      {5, "НДС 5/105"},
-    {7, "НДС 7/107"},  {22, "НДС 22%"},   {22, "НДС 22/122"}};
-
 /* The shift counters' TAX element has six attributes; VAT id -> slot, -1 when it has none. The
  * slots follow the plugin's TaxResult comments: p1139 20%, p1140 10%, p1141 0%, p1142 20/120,
  * p1143 10/110, p1183 without VAT. Amounts are the items' sums at that rate. */
@@ -192,21 +187,18 @@ static struct {
     struct {
         int kind, stage, print;
         unsigned p1054, p1055, items, marked;
-        long long sum, tax[6], rounding, total;
+        long long sum, tax[6], total;
         long long cash, card, prepaid, credit, counter, change;
-        unsigned size; /* bytes of description data added */
     } doc;
 
     /* printing: a closed document whose print failed or is still to come (GetPrnSt PREVIOUS) */
     int pending;
     unsigned pending_fd; /* its FD, 0 for a non-fiscal print */
 
-    /* Setup / RParam */
-    int round, line, cut, qr, tz, model, paper_mm, prst, prst_time, pin, pulse_on, pulse_off;
-    char baudrate[16], font[8];
+    /* Setup / RParam section 2 */
+    int round, line, cut, qr, tz;
 
-    char cashier[256], cashier_inn[32];
-    int cashier_set, cashier_keep;
+    int cashier_set;
 
     int drawer_open;
 
@@ -795,14 +787,6 @@ static unsigned fd_arg(void)
     return (fd >= 1 && fd <= R.ndocs) ? (unsigned)fd : 0;
 }
 
-/* GetFDocType FD: the type of an archived document. */
-static void c_getfdoctype(void)
-{
-    unsigned fd = fd_arg();
-    if (!fd) { fail(RC_FD_NUMBER); return; }
-    ans(0, 0); attr_u("FD", fd); attr("TYPE", doc_type_name(R.docs[fd - 1].type)); end();
-}
-
 /* GetDocStat: the open document (its type, status None) or, with none open, the last fiscal
  * document with its OFD status (Formed while queued, OkOFD once confirmed). N is the document's
  * number: the FD an open receipt or correction will get, else the last FD (the plugin hands N to
@@ -822,14 +806,13 @@ static void c_getdocstat(void)
     ans(0, 0); attr_u("N", n); elem("DType", type); elem("DStat", stat); end();
 }
 
-/* RParam SEC: 1 registration, 2 receipt settings, 3 printer, 4 cashier, 5 taxes. */
+/* RParam SEC: 1 registration, 2 receipt settings. */
 static void c_rparam(void)
 {
     unsigned long sec;
     char buf[64];
-    int i;
     if (field_uint("SEC", &sec) != 1) { fail(field("SEC", buf, sizeof buf) ? RC_BAD_PARAM : RC_MISSING_PARAM); return; }
-    if (sec < 1 || sec > 5) { fail(RC_BAD_PARAM); return; }
+    if (sec < 1 || sec > 2) { fail(RC_BAD_PARAM); return; }
     ans(0, 0);
     attr_u("NAME", sec);
     switch (sec) {
@@ -866,27 +849,6 @@ static void c_rparam(void)
         elem_u("Line", R.line); elem_u("CUT", R.cut); elem_u("Round", R.round);
         elem_u("QR", R.qr); elem_u("TZ", R.tz);
         break;
-    case 3:
-        elem_u("Model", R.model);
-        elem("PrBaudrate", R.baudrate);
-        elem_u("Paper", R.paper_mm);
-        elem_u("Width", R.paper_mm == 58 ? 384 : 576); /* dots */
-        elem("Font", R.font);
-        elem_u("Length", R.paper_mm == 58 ? 32 : 48);  /* characters per line, font 0 */
-        elem_u("Prst", R.prst);
-        elem_u("PrstTime", R.prst_time);
-        break;
-    case 4:
-        elem("Name", R.cashier);
-        elem("INN", R.cashier_inn);
-        elem_u("keep", R.cashier_keep);
-        break;
-    case 5:
-        body();
-        put("<Data>");
-        for (i = 1; i <= 10; i++) { putf("<T%d VAL=\"%d\"", i, VAT[i].rate); attr("NAME", VAT[i].name); put("/>"); }
-        put("</Data>");
-        break;
     }
     end();
 }
@@ -916,43 +878,19 @@ static void c_setcashier(void)
         for (i = 0; i < n; i++)
             if (!isdigit((unsigned char)s[i])) { fail(RC_BAD_INN); return; }
         if (n && n != 10 && n != 12) { fail(RC_BAD_INN); return; }
-        snprintf(R.cashier_inn, sizeof R.cashier_inn, "%s", s);
     }
     if (field_uint("keep", &keep) < 0) { fail(RC_BAD_PARAM); return; }
-    snprintf(R.cashier, sizeof R.cashier, "%s", trim(name));
-    R.cashier_keep = (int)keep;
     R.cashier_set = 1;
     fail(0);
 }
 
-/* Setup: stores the printer, receipt and drawer settings given (each is optional). */
+/* Setup Round: the receipt rounding (0 none, 1 to the ruble). */
 static void c_setup(void)
 {
-    static const struct { const char *name; int *dst, lo, hi; } NUM[] = {
-        {"Model", &R.model, 0, 2}, {"Paper", &R.paper_mm, 58, 80}, {"Round", &R.round, 0, 1},
-        {"Line", &R.line, 0, 1},   {"CUT", &R.cut, 0, 2},          {"Qr", &R.qr, 0, 2},
-        {"Prst", &R.prst, 0, 65535}, {"PrstTime", &R.prst_time, 0, 65535}, {"Pin", &R.pin, 0, 255},
-        {"PulseOn", &R.pulse_on, 0, 65535}, {"PulseOff", &R.pulse_off, 0, 65535}, {"TZ", &R.tz, 0, 12}};
-    unsigned long v[sizeof NUM / sizeof NUM[0]];
-    int got[sizeof NUM / sizeof NUM[0]];
-    char baud[64], font[64];
-    size_t i;
-    /* validate everything first, so a refused Setup changes nothing */
-    for (i = 0; i < sizeof NUM / sizeof NUM[0]; i++) {
-        got[i] = field_uint(NUM[i].name, &v[i]);
-        if (got[i] < 0 || (got[i] && (v[i] < (unsigned long)NUM[i].lo || v[i] > (unsigned long)NUM[i].hi)) ||
-            (got[i] && NUM[i].dst == &R.tz && v[i] == 1) || /* the TimeZone enum has no UTC+1 */
-            (got[i] && NUM[i].dst == &R.paper_mm && v[i] != 58 && v[i] != 80)) {
-            fail(RC_BAD_PARAM);
-            return;
-        }
-    }
-    if (field("PrBaudrate", baud, sizeof baud) && strlen(trim(baud)) >= sizeof R.baudrate) { fail(RC_BAD_PARAM); return; }
-    if (field("Font", font, sizeof font) && strlen(trim(font)) >= sizeof R.font) { fail(RC_BAD_PARAM); return; }
-    for (i = 0; i < sizeof NUM / sizeof NUM[0]; i++)
-        if (got[i] == 1) *NUM[i].dst = (int)v[i];
-    if (field("PrBaudrate", baud, sizeof baud) && *trim(baud)) snprintf(R.baudrate, sizeof R.baudrate, "%s", trim(baud));
-    if (field("Font", font, sizeof font) && *trim(font)) snprintf(R.font, sizeof R.font, "%s", trim(font));
+    unsigned long v;
+    int r = field_uint("Round", &v);
+    if (r < 0 || (r && v > 1)) { fail(RC_BAD_PARAM); return; }
+    if (r) R.round = (int)v;
     fail(0);
 }
 
@@ -1103,7 +1041,6 @@ static void c_additem(void)
     R.doc.sum += (long long)cost;
     slot = tax_slot((int)vat);
     if (slot >= 0) R.doc.tax[slot] += (long long)cost;
-    R.doc.size += (unsigned)strlen(name) + 32;
     if (R.mark_ready) { R.doc.marked++; clear_mark(); }
     fail(0);
 }
@@ -1124,7 +1061,6 @@ static void c_addtxt(void)
         if (i != 6) { fail(RC_BAD_PARAM); return; }
     }
     if (utf8_len(str) > 2000) { fail(RC_TOO_LONG); return; }
-    R.doc.size += (unsigned)strlen(str);
     fail(0);
 }
 
@@ -1151,7 +1087,6 @@ static void c_addbc(void)
         if (n == 0) { fail(RC_BAD_DATA); return; }
         if (n > 2953) { fail(RC_TOO_LONG); return; } /* QR capacity in bytes */
     }
-    R.doc.size += (unsigned)n;
     fail(0);
 }
 
@@ -1162,13 +1097,11 @@ static void c_adddr(void)
     int any = 0;
     if (R.doc.kind != DOC_RECEIPT && R.doc.kind != DOC_CORRECTION) { fail(RC_RECEIPT_NOT_OPEN); return; }
     if (R.doc.stage == ST_CLOSING) { fail(RC_WRONG_STAGE); return; }
-    if (element("p1008", buf, sizeof buf)) { if (!*trim(buf)) { fail(RC_BAD_PARAM); return; } any = 1; R.doc.size += (unsigned)strlen(buf); }
-    if (element("p1192", buf, sizeof buf)) { if (!*trim(buf)) { fail(RC_BAD_PARAM); return; } any = 1; R.doc.size += (unsigned)strlen(buf); }
+    if (element("p1008", buf, sizeof buf)) { if (!*trim(buf)) { fail(RC_BAD_PARAM); return; } any = 1; }
+    if (element("p1192", buf, sizeof buf)) { if (!*trim(buf)) { fail(RC_BAD_PARAM); return; } any = 1; }
     if (element("p1084", buf, sizeof buf)) {
-        char n[512], v[512];
-        if (!element("p1085", n, sizeof n) || !element("p1086", v, sizeof v)) { fail(RC_MISSING_PARAM); return; }
+        if (!element("p1085", buf, sizeof buf) || !element("p1086", buf, sizeof buf)) { fail(RC_MISSING_PARAM); return; }
         any = 1;
-        R.doc.size += (unsigned)(strlen(n) + strlen(v));
     }
     fail(any ? 0 : RC_MISSING_PARAM);
 }
@@ -1214,7 +1147,6 @@ static void c_ech(void)
     if (root_attr("D", buf, sizeof buf) && !parse_scaled(buf, 0, &d)) { fail(RC_BAD_PARAM); return; }
     if ((r = rounding_of(R.doc.sum, d, &rounding))) { fail(r); return; }
     if ((r = take_payments(R.doc.sum - rounding, "p1081"))) { fail(r); return; }
-    R.doc.rounding = rounding;
     R.doc.stage = ST_CLOSING;
     fail(0);
 }
@@ -1319,32 +1251,6 @@ static void c_cancelfd(void)
     fail(0);
 }
 
-/* Cut: cuts the paper; fails with the cover open or without paper. */
-static void c_cut(void)
-{
-    int k = sensors();
-    ans(0, (k == KKT_COVER_OPEN || k == KKT_PAPER_OUT) ? k : 0);
-    end();
-}
-
-/* GetFDSize: bytes of description data in the open document. */
-static void c_getfdsize(void) { ans(0, 0); attr_u("SIZE", R.doc.size); end(); }
-
-/* Total: the open receipt's subtotal (pennies). */
-static void c_total(void)
-{
-    long long rounding = 0;
-    if (R.doc.kind != DOC_RECEIPT) { fail(RC_RECEIPT_NOT_OPEN); return; }
-    if (R.doc.stage == ST_CLOSING) rounding = R.doc.rounding;
-    else rounding_of(R.doc.sum, 0, &rounding);
-    ans(0, 0);
-    elem_u("Npr", R.shift_docs + 1);
-    elem_ll("Sum", R.doc.sum);
-    elem_ll("RoundSum", R.doc.sum - rounding);
-    elem_ll("Discount", rounding);
-    end();
-}
-
 /* CRep Print: the report on the current state of settlements (a fiscal document). */
 static void c_crep(void)
 {
@@ -1442,7 +1348,7 @@ static void c_getfdocfull(void)
     ans(0, print_doc(fd)); end();
 }
 
-/* Answers a code check (TestMark, TestMarkFN): p2004, Rezult 1 when a request may follow. */
+/* Answers a code check (TestMark): p2004, Rezult 1 when a request may follow. */
 static void answer_check(const char *why)
 {
     ans(0, 0);
@@ -1462,9 +1368,6 @@ static void c_testmark(void)
     if (!found) { fail(RC_MISSING_PARAM); return; }
     answer_check(why);
 }
-
-/* TestMarkFN p2000: the same check. */
-static void c_testmarkfn(void) { c_testmark(); }
 
 /* AddItemMark p2000 p2003 p2102 p1023 p2108: checks the code of an item about to be sold. */
 static void c_additemmark(void)
@@ -1537,24 +1440,6 @@ static void c_additemmarka(void)
     fail(0);
 }
 
-/* WrTestMark Request: a 40-byte GTIN/series/number string; checks its GTIN. The answer's numbers
- * are decimal: the register is never blocked (p2005 p2105 p2106 0); p2109 1 valid, 0 not. */
-static void c_wrtestmark(void)
-{
-    char req[256];
-    const char *s;
-    size_t i;
-    int ok = 1;
-    if (!element("Request", req, sizeof req)) { fail(RC_MISSING_PARAM); return; }
-    s = req;
-    if (strlen(s) != 40) { fail(RC_BAD_DATA); return; }
-    for (i = 0; i < 14; i++)
-        if (!isdigit((unsigned char)s[i])) ok = 0;
-    ans(0, 0);
-    attr("p2005", "0"); attr("p2105", "0"); attr("p2106", "0"); attr_u("p2109", ok);
-    end();
-}
-
 /* GetVerKKT: the firmware's identity. */
 static void c_getverkkt(void)
 {
@@ -1571,19 +1456,17 @@ static void c_getverkkt(void)
 
 static const struct { const char *name; void (*run)(void); } COMMANDS[] = {
     {"GetDT", c_getdt},           {"SetDT", c_setdt},               {"GetShStat", c_getshstat},
-    {"GetFNStat", c_getfnstat},   {"GetFDocType", c_getfdoctype},   {"GetDocStat", c_getdocstat},
-    {"RParam", c_rparam},         {"OpenCdrw", c_opencdrw},         {"CntrlCdrw", c_cntrlcdrw},
-    {"SetCashier", c_setcashier}, {"Setup", c_setup},               {"OpenShift", c_openshift},
-    {"CloseShift", c_closeshift}, {"SCh", c_sch},                   {"OCh", c_och},
-    {"ECh", c_ech},               {"CCh", c_cch},                   {"FCh", c_fch},
-    {"AddTXT", c_addtxt},         {"AddItem", c_additem},           {"AddDR", c_adddr},
-    {"CancelFD", c_cancelfd},     {"Cut", c_cut},                   {"GetFDSize", c_getfdsize},
-    {"Total", c_total},           {"CRep", c_crep},                 {"SNonFD", c_snonfd},
-    {"ENonFD", c_enonfd},         {"SCorB", c_scorb},               {"ECorB", c_ecorb},
-    {"GetPrnSt", c_getprnst},     {"Print", c_print},               {"GetOFDSt", c_getofdst},
-    {"AddBC", c_addbc},           {"GetFNSt", c_getfnst},           {"GetFDocFull", c_getfdocfull},
-    {"GetTestReqKM", c_gettestreqkm}, {"TestMark", c_testmark},     {"WrTestMark", c_wrtestmark},
-    {"TestMarkFN", c_testmarkfn}, {"AddItemMark", c_additemmark},   {"SaveItemMark", c_saveitemmark},
+    {"GetFNStat", c_getfnstat},   {"GetDocStat", c_getdocstat},     {"RParam", c_rparam},
+    {"OpenCdrw", c_opencdrw},     {"CntrlCdrw", c_cntrlcdrw},       {"SetCashier", c_setcashier},
+    {"Setup", c_setup},           {"OpenShift", c_openshift},       {"CloseShift", c_closeshift},
+    {"SCh", c_sch},               {"OCh", c_och},                   {"ECh", c_ech},
+    {"CCh", c_cch},               {"FCh", c_fch},                   {"AddTXT", c_addtxt},
+    {"AddItem", c_additem},       {"AddDR", c_adddr},               {"CancelFD", c_cancelfd},
+    {"CRep", c_crep},             {"SNonFD", c_snonfd},             {"ENonFD", c_enonfd},
+    {"SCorB", c_scorb},           {"ECorB", c_ecorb},               {"GetPrnSt", c_getprnst},
+    {"Print", c_print},           {"GetOFDSt", c_getofdst},         {"AddBC", c_addbc},
+    {"GetFNSt", c_getfnst},       {"GetFDocFull", c_getfdocfull},   {"GetTestReqKM", c_gettestreqkm},
+    {"TestMark", c_testmark},     {"AddItemMark", c_additemmark},   {"SaveItemMark", c_saveitemmark},
     {"AddItemMarkA", c_additemmarka}, {"GetVerKKT", c_getverkkt},
 };
 
@@ -1604,12 +1487,10 @@ static void create(void)
     R.ofd_up = 1;
     add_fd(FT_REG, now - 30L * 86400, 0, 0);
     R.ofd_first_unsent = 2; /* the registration report was confirmed long ago */
-    R.line = 1; R.cut = 1; R.qr = 1; R.model = 1; R.paper_mm = 80;
+    R.line = 1; R.cut = 1; R.qr = 1;
     localtime_r(&now, &tm);
     off = tm.tm_gmtoff / 3600; /* the machine's zone when the plugin's TimeZone enum has it */
     R.tz = (off == 0 || (off >= 2 && off <= 12)) ? (int)off : 3;
-    snprintf(R.baudrate, sizeof R.baudrate, "115200");
-    snprintf(R.font, sizeof R.font, "0");
 }
 
 /* Reads a whole-number environment variable; 0 unset, 1 read, -1 malformed. */
