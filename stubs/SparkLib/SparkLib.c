@@ -186,7 +186,7 @@ static struct {
     /* open document */
     struct {
         int kind, stage, print;
-        unsigned p1054, p1055, items, marked;
+        unsigned p1054, items;
         long long sum, tax[6], total;
         long long cash, card, prepaid, credit, counter, change;
     } doc;
@@ -973,7 +973,6 @@ static int start_fiscal(int kind)
     R.doc.stage = kind == DOC_RECEIPT ? ST_HEADER : ST_ITEMS; /* a correction takes items at once */
     R.doc.print = print;
     R.doc.p1054 = (unsigned)p1054;
-    R.doc.p1055 = (unsigned)p1055;
     return 0;
 }
 
@@ -1041,7 +1040,7 @@ static void c_additem(void)
     R.doc.sum += (long long)cost;
     slot = tax_slot((int)vat);
     if (slot >= 0) R.doc.tax[slot] += (long long)cost;
-    if (R.mark_ready) { R.doc.marked++; clear_mark(); }
+    if (R.mark_ready) clear_mark();
     fail(0);
 }
 
