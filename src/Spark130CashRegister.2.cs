@@ -261,6 +261,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             bool needReloadFields =
                 sparkSettings.Use1084.Value != newSparkSettings.Use1084.Value
                 || sparkSettings.SparkServiceId.Value != newSparkSettings.SparkServiceId.Value
+                || sparkSettings.SparkServicePort.Value != newSparkSettings.SparkServicePort.Value
+                || sparkSettings.UseDummySparkService?.Value != newSparkSettings.UseDummySparkService?.Value
                 || sparkSettings.UseTextBlocks.Value != newSparkSettings.UseTextBlocks.Value
                 || sparkSettings.SparkFont1Width.Value != newSparkSettings.SparkFont1Width.Value
                 || sparkSettings.SparkFont0Width.Value != newSparkSettings.SparkFont0Width.Value
@@ -339,7 +341,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         /// <returns></returns>
         public CashRegisterResult DoCheque(ChequeTask chequeTask, IViewManager viewManager, IOperationDataContext context, IOperationService operationService)
         {
-            Utils.WatchTimer(() =>
+            return Utils.WatchTimer(() =>
             {
                 _spark.GetFNSt();
 
@@ -754,7 +756,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     }
 
                                 }
-                                catch
+                                catch when (sale.Ffd12 == null)
                                 {
                                     LogInfo("DoCheque, Step 4: Check [M] Failed, No [M] Found in Product: " + product.Name);
                                 }
@@ -779,7 +781,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 registerSale.P1222 = "5"; // Тег1222 Признак агента по предмету расчета - прочее
                                 if (!string.IsNullOrEmpty(sale.Contractor.Name) || !string.IsNullOrEmpty(sale.Contractor.PhoneNumber))
                                 {
-                                    var phoneNumber = sale.Contractor.PhoneNumber.StartsWith("+") ? 
+                                    var phoneNumber = string.IsNullOrEmpty(sale.Contractor.PhoneNumber) || sale.Contractor.PhoneNumber.StartsWith("+") ? 
                                         sale.Contractor.PhoneNumber : sale.Contractor.PhoneNumber.Insert(0, "+");
                                     registerSale.SetContractor(sale.Contractor.Name, phoneNumber);
                                 }
@@ -1028,9 +1030,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 LogInfo("DoCheque Ok");
                 return GetCashRegisterData();
             });
-
-            // Результат
-            return GetCashRegisterData();
         }
 
         private int GetVatId(ChequeSale sale)
@@ -1593,7 +1592,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             }
 
             var regexp = new Regex("(<f\\d>.*?<\\/f\\d>)|"
-                + "(<barcode.*?\\/>)|(<qrcode.*?<\\/qrcode>)|"
+                + "(<barcode.*?<\\/barcode>)|(<qrcode.*?<\\/qrcode>)|"
                 + "(<papercut\\s*\\/?>)|(<bell\\s*\\/?>)", RegexOptions.Singleline);
 
             MatchCollection matches = regexp.Matches(match.Groups[1].Value);
@@ -2092,7 +2091,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             }
             else
             {
-                totalPayInSum = task.Sum;
+                totalPayInSum = task.Sum + cashSum.Value;
             }
 
             decimal? p1137 = FromPennies(statusRequestResponse.Income?.Total?.P1136);
@@ -2143,7 +2142,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             }
             else
             {
-                totalPayInSum = task.Sum;
+                totalPayInSum = cashSum.Value - task.Sum;
             }
 
             decimal? p1137 = FromPennies(statusRequestResponse.Income?.Total?.P1136);
@@ -2311,7 +2310,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         /// <returns></returns>
         CashRegisterResult IFfdCashRegister.DoFfd11Correction(Ffd11CorrectionTask task, IUser cashier, IViewManager viewManager)
         {
-            Utils.WatchTimer(() =>
+            return Utils.WatchTimer(() =>
             {
                 LogInfo($"Correction FFD 1.1/1.2: {task}");
                 try
@@ -2521,7 +2520,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         uint p2112 = 0;
                         string p1023_String = sale.Amount.ToString().Replace('.', ','); // Количество от 0.001 до 99999.999
 
-                        if (product != null && !string.IsNullOrEmpty(sale.Ffd12.MarkingCode))
+                        if (product != null && !string.IsNullOrEmpty(sale.Ffd12?.MarkingCode))
                         {
                             string p2000 = Utils.Create2000TagValue(sale.Ffd12.MarkingCode);
                             uint setMeasure = 1;
@@ -2573,7 +2572,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     isFractional = false;
                             }
 
-                            if (isFractional && p2108 != 0)
+                            if (isFractional && p2108 == 0)
                             {
                                 markCommand.SetMeasuredUnit(
                                     measuredUnit_Numerator: amountNumerator.ToString(),
@@ -2631,7 +2630,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             registerSale.P1222 = "5"; // Тег1222 Признак агента по предмету расчета - прочее
                             if (!string.IsNullOrEmpty(sale.Contractor.Name) || !string.IsNullOrEmpty(sale.Contractor.PhoneNumber))
                             {
-                                var phoneNumber = sale.Contractor.PhoneNumber.StartsWith("+") ?
+                                var phoneNumber = string.IsNullOrEmpty(sale.Contractor.PhoneNumber) || sale.Contractor.PhoneNumber.StartsWith("+") ?
                                     sale.Contractor.PhoneNumber : sale.Contractor.PhoneNumber.Insert(0, "+");
                                 registerSale.SetContractor(sale.Contractor.Name, phoneNumber);
                             }
@@ -2709,9 +2708,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     var chequeTaskResult = GetCashRegisterData();
                     chequeTaskResult.DocumentSign = p1048;
-                    chequeTaskResult.Success = false; 
 
-                    return GetCashRegisterData();
+                    return chequeTaskResult;
                 }
                 catch (Exception ex)
                 {
@@ -2719,8 +2717,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     throw new DeviceException("Ошибка оформления фиск. документа коррекции: " + ex.Message);
                 }
             });
-
-            return GetCashRegisterData();
         }
 
         public CheckFfd12MarkingResult CheckFfd12Marking(CheckFfd12MarkingTask task, IUser cashier)

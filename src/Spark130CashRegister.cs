@@ -446,6 +446,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 this.sparkSettings.PrintOrderNumber.Value != newfrontSettings.PrintOrderNumber.Value ||
                 this.sparkSettings.SparkFont2Size.Value != newfrontSettings.SparkFont2Size.Value ||
                 this.sparkSettings.SparkServicePort.Value != newfrontSettings.SparkServicePort.Value ||
+                this.sparkSettings.SparkLibResponseLength.Value != newfrontSettings.SparkLibResponseLength.Value ||
+                this.sparkSettings.UseDummySparkService?.Value != newfrontSettings.UseDummySparkService?.Value ||
                 this.sparkSettings.PrintTableNumber.Value != newfrontSettings.PrintTableNumber.Value ||
                 this.sparkSettings.IgnoreNPESensorError.Value != newfrontSettings.IgnoreNPESensorError.Value ||
                 this.sparkSettings.IgnoreCoverOpenError.Value != newfrontSettings.IgnoreCoverOpenError.Value ||
@@ -974,10 +976,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 // Marking handling runs only for a known product with a non-empty
                                 // marking code. It sends AddItemMark, GetTestReqKM, SaveItemMark
-                                // and AddItemMarkA, in that order, before the item's AddItem. Any
-                                // exception inside, including an absent Ffd12 object, is caught
-                                // and logged, and the item is still added without those commands.
-                                // MData keeps whatever GetMarkingData returned before the failure.
+                                // and AddItemMarkA, in that order, before the item's AddItem. An
+                                // absent Ffd12 object is caught and logged, and the item is added
+                                // without those commands; any other failure stops the receipt.
                                 if(product != null)
                                 {
                                     LogInfo($"DoCheque, Step 1: Current Product: {product.Name}", true, Operation);
@@ -1106,16 +1107,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                         }
                                     }
-                                    catch
+                                    catch when (sale.Ffd12 == null)
                                     {
                                         LogInfo($"DoCheque, Step 4: Check [M] Failed, No [M] Found in Product: {product.Name}", true, Operation);
                                     }
 
                                 }
 
-                                // Applied again outside the try, so a unit from a parsed code is
-                                // kept even when a later marking step failed. With no marking data
-                                // this does nothing.
+                                // Applied again outside the try. With no marking data this does
+                                // nothing.
                                 if (!string.IsNullOrEmpty(MData.tag2108))
                                 {
                                     isp2108 = int.Parse(MData.tag2108);
@@ -1139,7 +1139,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     itemCommand.P1222 = "5";
                                     if (!string.IsNullOrEmpty(sale.Contractor.Name) || !string.IsNullOrEmpty(sale.Contractor.PhoneNumber))
                                     {
-                                        var phoneNumber = sale.Contractor.PhoneNumber.StartsWith("+") ? sale.Contractor.PhoneNumber : sale.Contractor.PhoneNumber.Insert(0, "+");
+                                        var phoneNumber = string.IsNullOrEmpty(sale.Contractor.PhoneNumber) || sale.Contractor.PhoneNumber.StartsWith("+") ? sale.Contractor.PhoneNumber : sale.Contractor.PhoneNumber.Insert(0, "+");
                                         itemCommand.SetContractor(sale.Contractor.Name, phoneNumber);
                                     }
 
@@ -2587,9 +2587,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 // across newlines; otherwise the text is split on any newline style.
                 var lines = textBlockPrint ? new string[] { text } : text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 
-                // In non-fiscal mode, every call except one with an empty "<doc />" adds the cash
-                // number line first.
-                if ((sparkSettings.PrintCashNumber != null) && (sparkSettings.PrintCashNumber.Value == true) && !isFiscal && text != "<doc />")
+                // In non-fiscal mode, the first block of every call except one with an empty
+                // "<doc />" adds the cash number line first.
+                if ((sparkSettings.PrintCashNumber != null) && (sparkSettings.PrintCashNumber.Value == true) && !isFiscal && isFirstBlock && text != "<doc />")
                 {
                     ICashRegisterInfo cashRegisterSetting = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
 
@@ -3549,7 +3549,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                             // The marking steps here are not wrapped in their own try, so a
                             // failure stops the whole correction.
-                            if ((product != null) && !string.IsNullOrEmpty(sale.Ffd12.MarkingCode))
+                            if ((product != null) && !string.IsNullOrEmpty(sale.Ffd12?.MarkingCode))
                             {
 
 
@@ -3593,7 +3593,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 // denominator uses them, unit 0 with neither forces true, and a
                                 // non-zero Ffd12.Unit forces false. The pair goes to
                                 // SetMeasuredUnit only when p1022 holds and saleMeasureUnit is
-                                // non-zero.
+                                // zero.
                                 bool p1022 = sale.Ffd12.IsFractionalAmount.GetValueOrDefault();
                                 var numerator = 1;
                                 var denominator = 1;
@@ -3615,7 +3615,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 var isp1291 = numerator.ToString();
                                 var isp1293 = denominator.ToString();
 
-                                if ((p1022) && (saleMeasureUnit != 0))
+                                if ((p1022) && (saleMeasureUnit == 0))
                                 {
                                     addMark.SetMeasuredUnit(isp1291, isp1293);
                                     codeNotMarkedType = 1;
@@ -3674,7 +3674,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 itemCommand.P1222 = "5";
                                 if (!string.IsNullOrEmpty(sale.Contractor.Name) || !string.IsNullOrEmpty(sale.Contractor.PhoneNumber))
                                 {
-                                    var phoneNumber = sale.Contractor.PhoneNumber.StartsWith("+") ? sale.Contractor.PhoneNumber : sale.Contractor.PhoneNumber.Insert(0, "+");
+                                    var phoneNumber = string.IsNullOrEmpty(sale.Contractor.PhoneNumber) || sale.Contractor.PhoneNumber.StartsWith("+") ? sale.Contractor.PhoneNumber : sale.Contractor.PhoneNumber.Insert(0, "+");
                                     itemCommand.SetContractor(sale.Contractor.Name, phoneNumber);
                                 }
 

@@ -16,6 +16,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
         public int Initialize(int id, int port, StringBuilder response, ref int responseLength) => LibInitialize(id, port, response, ref responseLength);
 
-        public int Request(int id, string command, int code, StringBuilder response, ref int responseLength) => LibRequest(id, command, 0, response, ref responseLength);
+        public int Request(int id, string command, int code, StringBuilder response, ref int responseLength) => LibRequest(id, command, code, response, ref responseLength);
     }
 }

@@ -105,7 +105,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 				case 15: mask = 0x8000; break;
 			}
 
-			return (value & mask) == mask;
+			return mask != 0 && (value & mask) == mask;
 		}
 
 		private static string Pattern => "<(.*?)>";

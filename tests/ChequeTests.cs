@@ -88,6 +88,24 @@ namespace Spark130.Tests
                 var item = order.IndexOf("AddItem");
                 Assert.Equal(new[] { "AddItemMark", "GetTestReqKM", "SaveItemMark", "AddItemMarkA" }, order.Skip(item - 4).Take(4));
                 Assert.Contains(register.Front.Log.Lines.Skip(mark), l => l.StartsWith("INFO SparkService: <– [0] – <AddItemMarkA RC=\"0\""));
+
+                // A code with its own 2000 item keeps that item's value, whatever item follows.
+                var tagged = Register.Coffee();
+                tagged.Ffd12.MarkingCode = "PLAIN###2000:" + MarkingTests.Code + "|||2108:0";
+                mark = register.Front.Log.Lines.Count;
+                register.DoCheque(register.Cheque(Register.Cafe, 360m, 0m, tagged));
+                Assert.Contains(register.SentSince(mark), l => l.StartsWith($"<AddItemMarkA><p2007><p2000>{MarkingTests.Hex(MarkingTests.Code)}</p2000>"));
+
+                // A code the register refuses stops the receipt before its item; the next cancels what is left.
+                var refused = Register.Coffee();
+                refused.Ffd12.MarkingCode = "04600439931256ABC";
+                mark = register.Front.Log.Lines.Count;
+                var error = Assert.Throws<DeviceException>(() => register.DoCheque(register.Cheque(Register.Cafe, 360m, 0m, refused)));
+                Assert.StartsWith("Ошибка оформления фиск. документа: ", error.Message);
+                Assert.DoesNotContain(register.SentSince(mark), l => l.StartsWith("<AddItem>"));
+                mark = register.Front.Log.Lines.Count;
+                Assert.Equal(1080m, register.DoCheque(register.Cheque(Register.Cafe, 360m, 0m, Register.Coffee())).TotalIncomeSum);
+                Assert.Contains("<CancelFD />", register.SentSince(mark));
             }
         }
 
@@ -130,6 +148,7 @@ namespace Spark130.Tests
                 var cheese = Register.Cheese250();
                 cheese.IncreaseSum = 0.40m;
                 cheese.Sum = 225.40m;
+                cheese.Contractor = new ChequeSaleContractor { Name = "ООО Сыровар", TaxpayerId = "7700000002" };
                 var task = register.Cheque(Register.Cafe, 575m, 0m, coffee, cheese);
                 task.RoundSum = 0.40m;
                 task.OfdPhoneNumber = "+79001234567";
@@ -142,6 +161,7 @@ namespace Spark130.Tests
                 Assert.Matches("Капучино[^\\n]*\n[^\\n]*<Str>Скидка 10</Str>", sent);
                 Assert.Matches("<Str>Надбавка 0[.,]40</Str>[^\\n]*\n[^\\n]*<ECh F=\"0\" D=\"40\">", sent);
                 Assert.Contains("<p1008>+79001234567</p1008>", sent);
+                Assert.Contains("<p1224><p1225>ООО Сыровар</p1225></p1224>", sent);
                 Assert.Contains("<p1084><p1085>#57@1/2</p1085><p1086>#D13@101/205</p1086></p1084>", sent);
                 Assert.Equal(575m, result.TotalIncomeSum);
 

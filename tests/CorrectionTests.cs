@@ -43,7 +43,11 @@ namespace Spark130.Tests
                 Environment.SetEnvironmentVariable("SPARK_STUB_TAX_SYSTEMS", "5");
                 register.Cash.Start();
                 register.NewShift();
-                var task = Correction(Register.Cafe, 300m, 285m, MarkedCoffee(MarkingTests.Code), Register.Cheese250());
+                // The cheese comes without FFD 1.2 data, and its agent without a phone.
+                var cheese = Register.Cheese250();
+                cheese.Ffd12 = null;
+                cheese.Contractor = new ChequeSaleContractor { Name = "ООО Сыровар", TaxpayerId = "7700000002" };
+                var task = Correction(Register.Cafe, 300m, 285m, MarkedCoffee(MarkingTests.Code), cheese);
                 task.CorrectionReason = CorrectionReason.DueToDetectionOfossBySptin;
                 task.TaxationSystem = 2;
                 task.OfdPhoneNumber = "+79001234567";
@@ -57,7 +61,7 @@ namespace Spark130.Tests
                 // The registration holds address and place, so the settings' are not sent.
                 Assert.Contains("<SCorB Print=\"0\"><p1054>1</p1054><p1055>2</p1055><p1173>1</p1173><p1174><p1179>12</p1179><p1178>2024-05-14</p1178></p1174></SCorB>", sent);
                 MarkedBeforeItsItem(sent, "1");
-                Assert.Contains(sent, l => l.StartsWith("<AddItem><p1030>Сыр</p1030><p2108>11</p2108>"));
+                Assert.Contains(sent, l => l.StartsWith("<AddItem><p1030>Сыр</p1030><p2108>11</p2108>") && l.Contains("<p1224><p1225>ООО Сыровар</p1225></p1224>"));
                 Assert.Contains("<AddDR><p1008>+79001234567</p1008></AddDR>", sent);
                 Assert.Contains("<AddDR><p1008>guest@example.com</p1008></AddDR>", sent);
                 Assert.Contains("<AddDR><p1192>12-A</p1192></AddDR>", sent);
@@ -89,6 +93,24 @@ namespace Spark130.Tests
                 }
 
                 Assert.Contains(register.Front.Log.Lines, l => l.Contains("<CORR COUNT=\"2\"><INCOME COUNT=\"0\" TOTAL=\"0\"/><REFUND COUNT=\"2\" TOTAL=\"72000\"/>"));
+            }
+        }
+
+        [Fact]
+        public void AFractionalMarkedPieceItemSendsItsFraction()
+        {
+            using (var register = new Register())
+            {
+                register.NewShift();
+                var quarter = MarkedCoffee(MarkingTests.Code);
+                quarter.Amount = 0.25m;
+                quarter.Sum = 45m;
+                quarter.Ffd12.IsFractionalAmount = true;
+                quarter.Ffd12.AmountNumerator = 1;
+                quarter.Ffd12.AmountDenominator = 4;
+                var mark = register.Front.Log.Lines.Count;
+                Correct(register, Correction(Register.Cafe, 45m, 0m, quarter));
+                Assert.Contains(register.SentSince(mark), l => l.StartsWith("<AddItemMark>") && l.Contains("<p1291><p1293>1</p1293><p1294>4</p1294></p1291>"));
             }
         }
 

@@ -44,6 +44,11 @@ namespace Spark130.Tests
                 Assert.Equal(State.On, register.Cash.GetDeviceInfo().State);
                 Assert.Same(changed, register.Cash.GetDeviceInfo().Settings);
 
+                // The answer's length is a connection setting too.
+                mark = register.Front.Log.Lines.Count;
+                register.Cash.Setup(FrontHost.Front.WithChanges(changed, new System.Collections.Generic.Dictionary<string, Newtonsoft.Json.Linq.JToken> { ["SparkLibResponseLength"] = 8192 }));
+                Assert.Contains(register.Front.Log.Lines.Skip(mark), l => l.Contains("was started"));
+
                 register.Cash.Stop();
                 Assert.Equal(State.Off, register.Cash.GetDeviceInfo().State);
                 Assert.Equal("Остановлен", register.Cash.GetDeviceInfo().Comment);

@@ -28,11 +28,12 @@ namespace Spark130.Tests
         [Fact]
         public void TextBlocksPrintFontsCodesAndTheDrawerInOneNonFiscalDocument()
         {
-            using (var register = new Register())
+            using (var register = new Register(new { PrintCashNumber = true }))
             {
                 Assert.Equal(new[]
                 {
                     "<SNonFD R=\"0\" />",
+                    "<AddTXT FN=\"000000\"><Str>Касса: 3</Str></AddTXT>",
                     "<AddTXT FN=\"000200\"><Str>Стол 4 \nГость 2 \n</Str></AddTXT>",
                     "<AddTXT FN=\"044000\"><Str>ИТОГО 585 \n</Str></AddTXT>",
                     "<AddBC TYPE=\"1\" X=\"1\" Y=\"100\" ALIGN=\"1\"><VAL>t=1&amp;s=585</VAL></AddBC>",

@@ -47,7 +47,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
                     }
                     else
                     {
-                        fullCashierName = lastName.Substring(0, cashierLength);
+                        fullCashierName = (lastName + " " + firstName).Substring(0, cashierLength);
                     }
                 }
             }

@@ -59,8 +59,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
                         else
                         {
                             // Otherwise the result is the first cashierLength-1 characters of the
-                            // last name, for example 9 chars when cashierLength is 10.
-                            cashierLogin = lastName.Substring(0, cashierLength - 1);
+                            // "last first" form, for example 9 chars when cashierLength is 10.
+                            cashierLogin = (lastName + " " + firstName).Substring(0, cashierLength - 1);
                         }
                     }
                 }

@@ -112,7 +112,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions {
                             mkdata.tag2000 = markingCodeParam.Substring(5);
                             PluginContext.Log.Info("Tag 2000: [" + mkdata.tag2000 + "]");
                         }
-                        else
+                        else if (mkdata.tag2000 == "")
                         {
                             mkdata.tag2000 = tag2;
                             PluginContext.Log.Info("Tag 2000 = MarkingCode: [" + mkdata.tag2000 + "]");

@@ -138,16 +138,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
                     }
                     if (!flag_skip_item)
                     {
-                        // tag2000 is assigned once per item. An item carrying "2000:" sets it from
-                        // that item, and any other item sets it to the plain code part. In the
-                        // example above, both items set tag2000 to "CODE", tag2108 becomes "0" and
-                        // tag1023 becomes "1".
+                        // An item carrying "2000:" sets tag2000 from that item; any other item sets
+                        // it to the plain code part only while it is still empty. In the example
+                        // above, tag2000 becomes "CODE", tag2108 becomes "0" and tag1023 becomes "1".
                         if (item.Contains("2000:"))
                         {
                             result.tag2000 = item.Substring(5);
                             PluginContext.Log.Info("Tag 2000: [" + result.tag2000 + "]");
                         }
-                        else
+                        else if (result.tag2000 == "")
                         {
                             result.tag2000 = split_markingCode;
                             PluginContext.Log.Info("Tag 2000 = MarkingCode: [" + result.tag2000 + "]");

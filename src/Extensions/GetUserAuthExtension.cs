@@ -110,7 +110,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
         /// </summary>
         private static string GetPinFromUser(IUser user)
         {
-            if (user.PublicExternalData.TryGetValue(pinKey, out var base64Pin))
+            if (user != null && user.PublicExternalData.TryGetValue(pinKey, out var base64Pin))
             {
                 return Encoding.UTF8.GetString(Convert.FromBase64String(base64Pin));
             }

@@ -52,7 +52,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         public string CodeHex
         {
             get { return "0x" + Code; }
-            set {}
+            set { Code = value.StartsWith("0x") ? value.Substring(2) : value; }
         }
 
         /// <remarks>Команда на отправке ответа на запрос</remarks>

@@ -350,7 +350,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         public Enums.TimeZone Tz { get; set; }
     }
 
-    [XmlRoot(ElementName = "Rparam")]
+    [XmlRoot(ElementName = "RParam")]
     public class RParamDrawerResult : RParamResult
     {
         [XmlElement(ElementName = "Pin")]
@@ -361,7 +361,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         public uint PulseOff { get; set; }
     }
 
-    [XmlRoot(ElementName = "Rparam")]
+    [XmlRoot(ElementName = "RParam")]
     public class RParamFlagResult : RParamResult
     {
         [XmlElement(ElementName = "Flag")]

@@ -34,7 +34,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         [XmlElement(ElementName = "p1117")]
         public string P1117 { get; set; }
 
-        public bool ShouldSerializeP1008() { return P1117 != null; }
+        public bool ShouldSerializeP1117() { return P1117 != null; }
 
         [XmlElement(ElementName = "p1227")]
         public string P1227 { get; set; }
