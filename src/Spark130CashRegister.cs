@@ -513,18 +513,18 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 // Diagnostic values filled in as the method progresses. The finally block reads
                 // them, so their initial texts describe the outcome when an exception stops the
                 // run early.
-                string originNameDebug = null;
+                string originName = null;
                 string originInfo = null;
                 // Stays false if the order lookup throws; the summary then reports that no origin
                 // was obtained instead of using originInfo.
                 bool orderOriginResolved = false;
-                bool originNameSkip = false;
+                bool receiptPrinted = false;
                 // Replaced once the suppression check runs. The default text is what the summary
                 // shows if an exception occurs earlier.
                 string originNameSkipResult = $"Ветка проверки настройки печати не пройдена";
                 // Each later stage overwrites this with the failure text of the step about to run,
                 // so an exception leaves the summary naming that step. Success is reported through
-                // originNameSkip instead.
+                // receiptPrinted instead.
                 string receiptPrintResult = $"Нет: выполнение прервано до команды печати";
                 try
                 {
@@ -535,7 +535,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     // originInfo records which source answered.
                     iOrder = PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
                     // Используем общий helper resolve для DoCheque/FFD11
-                    originNameDebug = ResolveReceiptOrigin(iOrder, chequeTask.OrderId, out originInfo);
+                    originName = ResolveReceiptOrigin(iOrder, chequeTask.OrderId, out originInfo);
                     orderOriginResolved = true;
 
                     LogInfo(originInfo, true, "DoCheque");
@@ -544,7 +544,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     // is suppressed or the task asks for an electronic receipt only. The value
                     // goes into SChCommand and later decides whether FCh or Print is sent at all.
                     uint isp1057 = 1;
-                    bool printcopy = false;
+                    bool originListed = false;
                     // Splits the setting on commas, trims each part and drops empty entries: "
                     // Site , Phone,," becomes ["Site", "Phone"].
                     string[] ordersource = orderSourceValue.Split(new char[]
@@ -552,15 +552,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         ','
                     }).Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToArray();
 
-                    if (originNameDebug != null)
+                    if (originName != null)
                     {
-                        LogInfo($"Order OriginName: " + originNameDebug, true, Operation);
+                        LogInfo($"Order OriginName: " + originName, true, Operation);
 
                         // Contains uses ordinal string equality here, so "site" does not match a
                         // configured "Site".
-                        if (ordersource.Contains(originNameDebug))
+                        if (ordersource.Contains(originName))
                         {
-                            printcopy = true;
+                            originListed = true;
                         }
                     }
                     else
@@ -568,14 +568,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         LogInfo($"Order OriginName: null", true, Operation);
                     }
 
-                    originNameSkipResult = $"Ветка проверки PrintRefundReceipt пройдена: PrintRefundReceipt = {printRefundReceipt}; OriginName совпадает с настройкой источников = {printcopy}; Тип чека подходит для отключения печати = {GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy) == 2}";
+                    originNameSkipResult = $"Ветка проверки PrintRefundReceipt пройдена: PrintRefundReceipt = {printRefundReceipt}; OriginName совпадает с настройкой источников = {originListed}; Тип чека подходит для отключения печати = {GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy) == 2}";
 
                     // All three conditions are required: PrintRefundReceipt off, origin listed,
                     // and receipt type 2. A sale, or a refund from an unlisted origin, still
                     // prints.
-                    if (!printRefundReceipt && printcopy && GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy) == 2)
+                    if (!printRefundReceipt && originListed && GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy) == 2)
                     {
-                        LogInfo("DoCheque: Печать чека возврата прихода = " + printRefundReceipt.ToString() + ". OriginName = " + (originNameDebug ?? "<null>"), true, Operation);
+                        LogInfo("DoCheque: Печать чека возврата прихода = " + printRefundReceipt.ToString() + ". OriginName = " + (originName ?? "<null>"), true, Operation);
                         isp1057 = 0; // Печать чека не требуется
                         receiptPrintResult = $"Нет: печать отключена по настройке PrintRefundReceipt = False, источник заказа совпадает с настройкой и тип чека подходит";
                     }
@@ -587,8 +587,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     decimal discountSum = 0m;
                     decimal increaseSum = 0m;
 
-                    string fiscalDocNumber = null;
-                    uint fiscalNumber = 0;
+                    string documentSign = null;
+                    uint documentNumber = 0;
                     SparkCommands.CChResult closeCheck = new SparkCommands.CChResult();
 
                     // The debug dumps run before the cancellation check, so even rejected tasks
@@ -731,33 +731,33 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                         // Collects the taxation-system ids registered in the register: bit n of
                         // P1062 set means id n is available. P1062 = 5 (binary 101) gives [0, 2].
-                        List<uint> availableTaxItemIds = new List<uint>();
-                        uint ispTaxItemIds = 0; // СНО
+                        List<uint> availableTaxationSystems = new List<uint>();
+                        uint taxationSystem = 0; // СНО
                         uint params1062 = currentRegisterData.P1062;
 
                         if (Utils.GetBit(params1062, 0))
                         {
-                            availableTaxItemIds.Add(0);
+                            availableTaxationSystems.Add(0);
                         }
                         if (Utils.GetBit(params1062, 1))
                         {
-                            availableTaxItemIds.Add(1);
+                            availableTaxationSystems.Add(1);
                         }
                         if (Utils.GetBit(params1062, 2))
                         {
-                            availableTaxItemIds.Add(2);
+                            availableTaxationSystems.Add(2);
                         }
                         if (Utils.GetBit(params1062, 3))
                         {
-                            availableTaxItemIds.Add(3);
+                            availableTaxationSystems.Add(3);
                         }
                         if (Utils.GetBit(params1062, 4))
                         {
-                            availableTaxItemIds.Add(4);
+                            availableTaxationSystems.Add(4);
                         }
                         if (Utils.GetBit(params1062, 5))
                         {
-                            availableTaxItemIds.Add(5);
+                            availableTaxationSystems.Add(5);
                         }
 
                         // An id from the task must be among the registered ones, otherwise the
@@ -766,29 +766,29 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         // an empty list yields FirstOrDefault's 0.
                         if (chequeTask.TaxationSystem != null)
                         {
-                            ispTaxItemIds = (uint)chequeTask.TaxationSystem;
+                            taxationSystem = (uint)chequeTask.TaxationSystem;
 
-                            if (!availableTaxItemIds.Contains(ispTaxItemIds))
+                            if (!availableTaxationSystems.Contains(taxationSystem))
                             {
-                                LogInfo($"DoCheque: СНО {ispTaxItemIds} не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки", true, Operation);
+                                LogInfo($"DoCheque: СНО {taxationSystem} не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки", true, Operation);
                                 throw new DeviceException($"Выбранная СНО не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки");
                             }
                             else
                             {
-                                LogInfo($"DoCheque: используем СНО из настроек: {ispTaxItemIds}", true, Operation);
+                                LogInfo($"DoCheque: используем СНО из настроек: {taxationSystem}", true, Operation);
                             }
                         }
                         else
                         {
-                            if (availableTaxItemIds.Count > 1 || availableTaxItemIds == null)
+                            if (availableTaxationSystems.Count > 1 || availableTaxationSystems == null)
                             {
                                 LogInfo($"DoCheque: некорректная настройка СНО, проверьте настройки", true, Operation);
                                 throw new DeviceException($"Не настроена СНО, проверьте настройки.");
                             }
                             else
                             {
-                                ispTaxItemIds = uint.Parse(availableTaxItemIds.FirstOrDefault().ToString());
-                                LogInfo($"DoCheque: СНО в настройках не Задана, используем СНО из ККТ: {ispTaxItemIds}", true, Operation);
+                                taxationSystem = uint.Parse(availableTaxationSystems.FirstOrDefault().ToString());
+                                LogInfo($"DoCheque: СНО в настройках не Задана, используем СНО из ККТ: {taxationSystem}", true, Operation);
                             }
 
                         }
@@ -802,7 +802,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             isp1057 = 0;
                         }
 
-                        SparkCommands.SChCommand command = new SChCommand(isp1054, ispTaxItemIds, isp1057);
+                        SparkCommands.SChCommand command = new SChCommand(isp1054, taxationSystem, isp1057);
                         // Address and place from the task are sent only when the register holds
                         // none of its own, so registered values take precedence.
                         if (string.IsNullOrEmpty(currentRegisterData.P1009))
@@ -877,9 +877,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         {
                             // The cash number comes from the first point of sale on the host
                             // terminal.
-                            ICashRegisterInfo cashRegisterSetting = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
+                            ICashRegisterInfo cashRegisterInfo = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
 
-                            _spark.AddTXT("Касса: " + cashRegisterSetting.Number);
+                            _spark.AddTXT("Касса: " + cashRegisterInfo.Number);
                         }
 
                         // OCh comes after all header text; items follow.
@@ -994,8 +994,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                             // The value sent as tag 2000 is built from the parsed
                                             // tag2000 part, not from the raw code.
-                                            string codeNotMarked = Utils.Create2000TagValue(MData.tag2000);
-                                            uint codeNotMarkedType = 1;
+                                            string markingCodeHex = Utils.Create2000TagValue(MData.tag2000);
+                                            uint markingCodeType = 1;
 
                                             // Unit and quantity from the marking code override the
                                             // sale's own. A non-zero unit then switches the code
@@ -1011,14 +1011,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                             if (isp2108 != 0)
                                             {
-                                                codeNotMarkedType = 2;
+                                                markingCodeType = 2;
                                             }
 
 
-                                            SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(codeNotMarked, codeNotMarkedType, isp1023, CommodityAmount, isp2108)
+                                            SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(markingCodeHex, markingCodeType, isp1023, CommodityAmount, isp2108)
                                             {
-                                                P2000 = codeNotMarked,
-                                                P2003 = codeNotMarkedType,
+                                                P2000 = markingCodeHex,
+                                                P2003 = markingCodeType,
                                                 P1023 = CommodityAmount
 
                                             };
@@ -1062,15 +1062,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                                 addMark.SetMeasuredUnit(isp1291, isp1293);
                                                 // addMark already holds its type, so this reset only
                                                 // affects the GetTestReqKM command built next.
-                                                codeNotMarkedType = 1;
+                                                markingCodeType = 1;
                                             }
 
                                             _spark.AddItemMark(addMark);
 
-                                            SparkCommands.GetTestReqKMCommand testReqKMCommand = new SparkCommands.GetTestReqKMCommand(codeNotMarkedType.ToString(), CommodityAmount)
+                                            SparkCommands.GetTestReqKMCommand testReqKMCommand = new SparkCommands.GetTestReqKMCommand(markingCodeType.ToString(), CommodityAmount)
                                             {
                                                 P1023 = CommodityAmount,
-                                                P2003 = codeNotMarkedType.ToString()
+                                                P2003 = markingCodeType.ToString()
                                             };
 
                                             _spark.GetTestReqKM(testReqKMCommand);
@@ -1101,7 +1101,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
 
                                             SparkCommands.AddItemMarkACommand AddMarkCommand = new SparkCommands.AddItemMarkACommand();
-                                            AddMarkCommand.SetTag2007(codeNotMarked, CodeState);
+                                            AddMarkCommand.SetTag2007(markingCodeHex, CodeState);
 
                                             _spark.AddItemMarkA(AddMarkCommand);
 
@@ -1221,14 +1221,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             // drops the leading separator each loop adds.
                             if (useP1084)
                             {
-                                string P0 = "";
+                                string positions = "";
 
                                 for (Int32 i = 1; i <= chequeTask.Sales.Count; ++i)
                                 {
-                                    P0 = P0 + "/" + i.ToString();
+                                    positions = positions + "/" + i.ToString();
                                 }
 
-                                string P1084 = "#" + chequeTask.OrderNumber.ToString() + "@" + P0.Remove(0, 1);
+                                string P1084 = "#" + chequeTask.OrderNumber.ToString() + "@" + positions.Remove(0, 1);
 
                                 String codes = "";
 
@@ -1239,9 +1239,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 String depCode = PluginContext.Operations.GetHostRestaurant().DepartmentCode;
 
-                                ICashRegisterInfo cashRegisterSetting = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
+                                ICashRegisterInfo cashRegisterInfo = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
 
-                                String P1854 = "#" + depCode + cashRegisterSetting.Number.ToString() + "@" + codes.Remove(0, 1);
+                                String P1854 = "#" + depCode + cashRegisterInfo.Number.ToString() + "@" + codes.Remove(0, 1);
 
                                 SparkCommands.AddDRCommand DrCommand = new SparkCommands.AddDRCommand();
                                 DrCommand.SetP1084(P1084, P1854);
@@ -1323,14 +1323,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         // supplies P1041 for the stored record.
                         closeCheck = _spark.ССh();
                         SparkCommands.GetFNStResult fn_state = _spark.GetFNSt();
-                        fiscalNumber = closeCheck.Fd;
-                        fiscalDocNumber = closeCheck.Fp.ToString();
+                        documentNumber = closeCheck.Fd;
+                        documentSign = closeCheck.Fp.ToString();
                         // The time loses its last three characters, so an eight-character
                         // "hh:mm:ss" becomes "hh:mm", and it is joined to the date with "T".
-                        var fiscalDattime = closeCheck.DateFd + "T" + closeCheck.TimeFd.Substring(0, (closeCheck.TimeFd.Length - 3));
+                        var fiscalDateTime = closeCheck.DateFd + "T" + closeCheck.TimeFd.Substring(0, (closeCheck.TimeFd.Length - 3));
                         var FN = fn_state.P1041;// Заводской номер ФН
 
-                        LogInfo($"DoCheque End Of Cheque (CCh), FN: {FN}, FD: {fiscalNumber}, FPD: {fiscalDocNumber}, fiscalDT: {fiscalDattime}", true, Operation);
+                        LogInfo($"DoCheque End Of Cheque (CCh), FN: {FN}, FD: {documentNumber}, FPD: {documentSign}, fiscalDT: {fiscalDateTime}", true, Operation);
 
                         // Serialized with its property names as JSON keys and attached to the
                         // order under "FiscalData". Any failure of that save is ignored, because
@@ -1338,9 +1338,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         FiscalData fiscalData = new FiscalData()
                         {
                             FN = FN,
-                            FD = fiscalNumber.ToString(),
-                            FPD = fiscalDocNumber,
-                            FiscalDateTime = fiscalDattime
+                            FD = documentNumber.ToString(),
+                            FPD = documentSign,
+                            FiscalDateTime = fiscalDateTime
                         };
 
                         var orderId = chequeTask.OrderId;
@@ -1381,7 +1381,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     {
                                         receiptPrintResult = $"Нет: команда Print завершилась ошибкой";
                                         _spark.Print();
-                                        originNameSkip = true;
+                                        receiptPrinted = true;
                                         tryPrintAgain = false;
                                         LogInfo($"DoCheque Print (Print). PrintError {printError}, tryPrintAgain: {tryPrintAgain}", true, Operation);
                                     }
@@ -1389,10 +1389,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     {
                                         receiptPrintResult = $"Нет: команда FCh завершилась ошибкой";
                                         SparkCommands.FChResult closeDocResult = _spark.FCh();
-                                        originNameSkip = true;
+                                        receiptPrinted = true;
                                         // The Fp from FCh replaces the value taken from the
                                         // closing call.
-                                        fiscalDocNumber = closeDocResult.Fp.ToString();
+                                        documentSign = closeDocResult.Fp.ToString();
                                         tryPrintAgain = false;
                                         LogInfo($"DoCheque Close Check (FCh). PrintError {printError}, tryPrintAgain: {tryPrintAgain}", true, Operation);
                                     }
@@ -1400,7 +1400,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 else
                                 {
                                     LogInfo($"DoCheque IsOfdElectronicChequeOnly: {chequeTask.IsOfdElectronicChequeOnly}", true, Operation);
-                                    fiscalDocNumber = closeCheck.Fp.ToString();
+                                    documentSign = closeCheck.Fp.ToString();
                                     tryPrintAgain = false;
                                 }
                                 count++;
@@ -1432,13 +1432,13 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 // The message tells the user the fiscal document is already
                                 // stored, quoting the number from the closing call.
-                                var printErrorMessage = $"{ex.Message}\n\n" + $"Фиск. документ №{fiscalNumber} оформлен и сохранен в ФН.\n" + "Устраните проблему и снова распечатайте чек.";
+                                var printErrorMessage = $"{ex.Message}\n\n" + $"Фиск. документ №{documentNumber} оформлен и сохранен в ФН.\n" + "Устраните проблему и снова распечатайте чек.";
 
                                 // The failure result carries current totals, the document sign,
                                 // Success false and the message. It is returned only if the user
                                 // declines another attempt.
                                 var result1 = GetCashRegisterData();
-                                result1.DocumentSign = fiscalDocNumber;
+                                result1.DocumentSign = documentSign;
                                 ((PostResult)result1).Success = false;
                                 ((PostResult)result1).Message = printErrorMessage;
 
@@ -1464,7 +1464,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     string finalOriginNameResult = !orderOriginResolved ? "iOrder: получение не завершено; OriginName: не получен" : originInfo;
                     // Runs on every exit path, including exceptions. It reports either the
                     // completed driver command or the last receiptPrintResult text.
-                    LogInfo($"Итог формирования: Вид = Чек; Тип = {GetReceiptTypeName(GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy))}; " + finalOriginNameResult + $"; {originNameSkipResult}; Напечатан = {(originNameSkip ? "Да (команда драйвера завершена)" : receiptPrintResult)}", true, Operation);
+                    LogInfo($"Итог формирования: Вид = Чек; Тип = {GetReceiptTypeName(GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy))}; " + finalOriginNameResult + $"; {originNameSkipResult}; Напечатан = {(receiptPrinted ? "Да (команда драйвера завершена)" : receiptPrintResult)}", true, Operation);
                 }
             });
         }
@@ -1600,9 +1600,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 }
 
                 var shift = (int)shstat.Shift;
-                // The document number is P1013 from the parameters cached at Start, not a value
-                // read now.
-                var docNumber = currentRegisterData.P1013;
+                // The serial number is P1013 from the parameters cached at Start, not a value read
+                // now.
+                var serialNumber = currentRegisterData.P1013;
                 var count = shstat.Income?.Count != null ? (int?)shstat.Income?.Count : null;
                 var doctype = (int)getDocStatResult.N;
                 var docType = doctype.ToString();
@@ -1615,27 +1615,27 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 string shiftSaleCountForReport = null;
 
                 // The first point of sale's register supplies the number shown in those messages.
-                ICashRegisterInfo cashRegisterSetting = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
+                ICashRegisterInfo cashRegisterInfo = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
 
                 if (showNeedChangeRoll)
                 {
-                    string warningMessage = $"На Кассе N: '{cashRegisterSetting.Number}' заканчивается бумага";
+                    string warningMessage = $"На Кассе N: '{cashRegisterInfo.Number}' заканчивается бумага";
                     PluginContext.Operations.AddWarningMessage(warningMessage, DeviceName, TimeSpan.FromSeconds(30));
                 }
 
                 if (showNoRoll)
                 {
-                    string warningMessage = $"На Кассе N: '{cashRegisterSetting.Number}' нет бумаги";
+                    string warningMessage = $"На Кассе N: '{cashRegisterInfo.Number}' нет бумаги";
                     PluginContext.Operations.AddErrorMessage(warningMessage, DeviceName, TimeSpan.FromSeconds(30));
                 }
 
                 if (showOpenCover)
                 {
-                    string warningMessage = $"На Кассе N: '{cashRegisterSetting.Number}' открыта крышка";
+                    string warningMessage = $"На Кассе N: '{cashRegisterInfo.Number}' открыта крышка";
                     PluginContext.Operations.AddErrorMessage(warningMessage, DeviceName, TimeSpan.FromSeconds(30));
                 }
 
-                string fiskalSignNumber = getFnStatResult.P1041.ToString();
+                string fiscalStorageNumber = getFnStatResult.P1041.ToString();
 
                 // Deposit and withdrawal totals for this shift number. Their difference overwrites
                 // devicePayInCashSum, which later status calls read.
@@ -1669,7 +1669,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                 // The sale count comes from the income count and stays null when there is no
                 // income data.
-                var cashRegisterData = new CashRegisterResult(expectedCashBalanceInCashDrawer, cashRegCashSum, shift, docNumber, docType, count, null, clockCurrent, shiftSaleCountForReport, fiskalSignNumber, showNeedChangeRoll);
+                var cashRegisterData = new CashRegisterResult(expectedCashBalanceInCashDrawer, cashRegCashSum, shift, serialNumber, docType, count, null, clockCurrent, shiftSaleCountForReport, fiscalStorageNumber, showNeedChangeRoll);
 
                 return cashRegisterData;
             }
@@ -1718,22 +1718,22 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
 
 
-                    SparkCommands.GetShStatResult state1 = _spark.GetShStat(0, 0);
+                    SparkCommands.GetShStatResult shiftState = _spark.GetShStat(0, 0);
                     // States 1 and 9 lead to CloseShift here, and the same pair makes
                     // DoOpenSession skip opening. The close prints only when Z printing is on and
                     // MustPrint is true.
-                    if (state1.State == 1 || state1.State == 9)
+                    if (shiftState.State == 1 || shiftState.State == 9)
                     {
                         var needPrint = !doNotPrintZReport;
                         _spark.CloseShift(needPrint && MustPrint);
                     }
                     else
                     {
-                        var rezult = _spark.GetPrnSt();
+                        var printerState = _spark.GetPrnSt();
 
                         // For any other state, a non-zero Previous value from the printer state
                         // leads to a Print call instead of a close.
-                        if (rezult.Previous != 0)
+                        if (printerState.Previous != 0)
                         {
                             _spark.Print();
                         }
@@ -2077,8 +2077,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             if (item == CashRegisterStatusField.PreviousSessionDocsCountAndSumTotal)
                             {
                                 var fnstat = _spark.GetFNStat(2);
-                                var state2 = _spark.GetShStat(1, 0);
-                                double? cashRegSumBeforePrevShiftCloseSum = state2.Income.Count == 0 ? 0d : (double?)FromPennies(state2.Income.Total.Gt);
+                                var shiftStat = _spark.GetShStat(1, 0);
+                                double? cashRegSumBeforePrevShiftCloseSum = shiftStat.Income.Count == 0 ? 0d : (double?)FromPennies(shiftStat.Income.Total.Gt);
 
                                 if (fnstat.Income.Total != null)
                                 {
@@ -2321,7 +2321,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             }
 
             var regComplexOpen = new Regex(@"(<htmltext\b[^>]*>.*?</htmltext>)|(<f\d>.*?<\/f\d>)|(<barcode.*?<\/barcode>)|(<qrcode.*?<\/qrcode>)|(<papercut\s*\/?>)|(<bell\s*\/?>)", RegexOptions.Singleline);
-            var complexBlocksStings = regComplexOpen.Matches(regDoc.Groups[1].Value);
+            var complexBlocksStrings = regComplexOpen.Matches(regDoc.Groups[1].Value);
 
             string currentTagType = null;
             StringBuilder currentBlock = new StringBuilder();
@@ -2329,7 +2329,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             string firstOpenTag = null;
             string lastCloseTag = null;
 
-            foreach (Match match in complexBlocksStings)
+            foreach (Match match in complexBlocksStrings)
             {
                 string line = match.Value;
                 string tagType = null;
@@ -2575,7 +2575,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                 // Regex patterns: lines starting with "<bell" or "<logo" are skipped, as are lines
                 // containing any doc tag.
-                var needRemoveSimbolsBinds = new List<String>{
+                var skipLinePatterns = new List<String>{
                     @"^\s*<bell",
                     @"^\s*<logo",
                     "<doc>",
@@ -2591,23 +2591,23 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 // "<doc />" adds the cash number line first.
                 if ((sparkSettings.PrintCashNumber != null) && (sparkSettings.PrintCashNumber.Value == true) && !isFiscal && isFirstBlock && text != "<doc />")
                 {
-                    ICashRegisterInfo cashRegisterSetting = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
+                    ICashRegisterInfo cashRegisterInfo = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
 
-                    LogInfo($"Print \"Касса\": [{cashRegisterSetting.Number}], Style: {style}", false, Operation);
+                    LogInfo($"Print \"Касса\": [{cashRegisterInfo.Number}], Style: {style}", false, Operation);
                     openNonFiscalDocument();
 
-                    _spark.AddTXT("Касса: " + cashRegisterSetting.Number);
+                    _spark.AddTXT("Касса: " + cashRegisterInfo.Number);
                 }
 
                 foreach (var line in lines)
                 {
                     bool needSkip = false;
 
-                    foreach (String needRemoveSimbol in needRemoveSimbolsBinds)
+                    foreach (String skipLinePattern in skipLinePatterns)
                     {
-                        Match needRemoveMatcherF1 = Regex.Match(line, needRemoveSimbol);
+                        Match skipLineMatch = Regex.Match(line, skipLinePattern);
 
-                        if (needRemoveMatcherF1.Success)
+                        if (skipLineMatch.Success)
                         {
                             needSkip = true;
                             LogInfo("Skip line: [" + line + "]", false, Operation);
@@ -2761,15 +2761,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
 
                     regPattern = @"^\s*<qrcode size=""(?<Size>.*)"">(?<Data>.*)</qrcode>$";
-                    var matchQrCodeWothSize = Regex.Match(line, regPattern);
-                    if (matchQrCodeWothSize.Success)
+                    var matchQrCodeWithSize = Regex.Match(line, regPattern);
+                    if (matchQrCodeWithSize.Success)
                     {
-                        var data = matchQrCodeWothSize.Groups["Data"].Value;
+                        var data = matchQrCodeWithSize.Groups["Data"].Value;
                         LogInfo("QR code data: [" + data + "]", false, Operation);
 
                         openNonFiscalDocument();
 
-                        var size = matchQrCodeWothSize.Groups["Size"].Value;
+                        var size = matchQrCodeWithSize.Groups["Size"].Value;
                         uint sizeSpark;
                         // small gives 1, normal 3 and large 4; any other size gives 3, the same
                         // value a qrcode without a size uses.
@@ -2934,7 +2934,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             LogInfo($"DoPayIn not supported in Device; sum: [{task.Sum}], cashierId: [{cashier.Id}]", true, Operation);
 
             SparkCommands.GetShStatResult result = _spark.GetShStat(1, 0);
-            decimal tempPayInSum;
+            decimal totalPayInSum;
 
             decimal? cashRegCashSum = FromPennies(result.Income?.Total?.Gt);
 
@@ -2961,22 +2961,22 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 // The running total passed to InsertOrder is previous deposits + this deposit −
                 // previous withdrawals + revenue. Deposits 1000, withdrawals 200, revenue 5000 and
                 // a new deposit of 300 give 6100.
-                tempPayInSum = orders.PayIn + task.Sum - orders.PayOut + cashRegCashSum.Value;
+                totalPayInSum = orders.PayIn + task.Sum - orders.PayOut + cashRegCashSum.Value;
             }
             else
             {
-                tempPayInSum = task.Sum;
+                totalPayInSum = task.Sum;
             }
 
             // Cash income from the shift statistics, in rubles, or 0 when absent.
             var totalSum = FromPennies(result.Income?.Total?.P1136);
             if (totalSum == null) totalSum = 0;
 
-            var order = SparkContext.InsertOrder(shift, expired, task.Sum, 0, tempPayInSum, totalSum, null);
+            var order = SparkContext.InsertOrder(shift, expired, task.Sum, 0, totalPayInSum, totalSum, null);
 
             LogInfo($"Order added: id={order.Id}, payIn={order.PayIn}", true, Operation);
 
-            LogInfo($"PayIn sum: [{task.Sum}], TotalPayInSum: [{tempPayInSum}]", true, Operation);
+            LogInfo($"PayIn sum: [{task.Sum}], TotalPayInSum: [{totalPayInSum}]", true, Operation);
 
             // Subtracting the same revenue figure from the new record's TotalPayIn leaves the net
             // deposit amount that status calls read.
@@ -2996,7 +2996,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             LogInfo($"DoPayOut not supported in Device; sum: [{task.Sum}], cashierId: [{cashier.Id}]", true, Operation);
 
             SparkCommands.GetShStatResult result = _spark.GetShStat(1, 0);
-            decimal tempPayInSum;
+            decimal totalPayInSum;
 
             decimal? cashRegCashSum = FromPennies(result.Income?.Total?.Gt);
 
@@ -3021,20 +3021,20 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             {
                 // Deposits 1000, withdrawals 200, revenue 5000 and a new withdrawal of 300 give
                 // 5500.
-                tempPayInSum = orders.PayIn - orders.PayOut - task.Sum + cashRegCashSum.Value;
+                totalPayInSum = orders.PayIn - orders.PayOut - task.Sum + cashRegCashSum.Value;
             }
             else
             {
-                tempPayInSum = task.Sum;
+                totalPayInSum = task.Sum;
             }
 
             var totalSum = FromPennies(result.Income?.Total?.P1136);
             if (totalSum == null) totalSum = 0M;
 
-            var order = SparkContext.InsertOrder(shift, expired, 0, task.Sum, tempPayInSum, totalSum, null);
+            var order = SparkContext.InsertOrder(shift, expired, 0, task.Sum, totalPayInSum, totalSum, null);
 
             LogInfo($"Order added: id={order.Id}, payIn={order.PayIn}", true, Operation);
-            LogInfo($"PayIn Out: [{task.Sum}], TotalPayInSum: [{tempPayInSum}]", true, Operation);
+            LogInfo($"PayIn Out: [{task.Sum}], TotalPayInSum: [{totalPayInSum}]", true, Operation);
 
             devicePayInCashSum = order.TotalPayIn - cashRegCashSum.Value;
 
@@ -3254,10 +3254,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             {
                 const String Operation = "DoFfd11Correction";
                 IOrder iOrder = null;
-                string originNameDebug = null;
+                string originName = null;
                 string originInfo = null;
                 bool orderOriginResolved = false;
-                bool originNameSkip = false;
+                bool receiptPrinted = false;
                 string originNameSkipResult = $"Ветка проверки настройки печати не пройдена";
                 string receiptPrintResult = $"Нет: выполнение прервано до команды печати";
 
@@ -3267,7 +3267,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     iOrder = PluginContext.Operations.TryGetOrderById(task.OrderId);
                     // Используем общий helper resolve для DoCheque/FFD11
-                    originNameDebug = ResolveReceiptOrigin(iOrder, task.OrderId, out originInfo);
+                    originName = ResolveReceiptOrigin(iOrder, task.OrderId, out originInfo);
                     orderOriginResolved = true;
 
                     LogInfo(originInfo, true, Operation);
@@ -3276,19 +3276,19 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     try
                     {
-                        bool printcopy = false;
+                        bool originListed = false;
                         string[] ordersource = orderSourceValue.Split(new char[]
                         {
                             ','
                         }).Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToArray();
 
-                        if (originNameDebug != null)
+                        if (originName != null)
                         {
-                            LogInfo($"Order OriginName: " + originNameDebug, true, Operation);
+                            LogInfo($"Order OriginName: " + originName, true, Operation);
 
-                            if (ordersource.Contains(originNameDebug))
+                            if (ordersource.Contains(originName))
                             {
-                                printcopy = true;
+                                originListed = true;
                             }
                         }
                         else
@@ -3325,38 +3325,38 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             // Same taxation-system rules as DoCheque: bit n of P1062 means id n is
                             // registered. A task value must be registered; otherwise at most one
                             // registered id is accepted, and an empty list gives 0.
-                            List<uint> availableTaxItemIds = new List<uint>();
+                            List<uint> availableTaxationSystems = new List<uint>();
                             uint params1062 = currentRegisterData.P1062;
 
                             if (Utils.GetBit(params1062, 0))
                             {
-                                availableTaxItemIds.Add(0);
+                                availableTaxationSystems.Add(0);
                             }
                             if (Utils.GetBit(params1062, 1))
                             {
-                                availableTaxItemIds.Add(1);
+                                availableTaxationSystems.Add(1);
                             }
                             if (Utils.GetBit(params1062, 2))
                             {
-                                availableTaxItemIds.Add(2);
+                                availableTaxationSystems.Add(2);
                             }
                             if (Utils.GetBit(params1062, 3))
                             {
-                                availableTaxItemIds.Add(3);
+                                availableTaxationSystems.Add(3);
                             }
                             if (Utils.GetBit(params1062, 4))
                             {
-                                availableTaxItemIds.Add(4);
+                                availableTaxationSystems.Add(4);
                             }
                             if (Utils.GetBit(params1062, 5))
                             {
-                                availableTaxItemIds.Add(5);
+                                availableTaxationSystems.Add(5);
                             }
 
                             if (task.TaxationSystem != null)
                             {
                                 taxationSystem = (uint)task.TaxationSystem;
-                                if (!availableTaxItemIds.Contains(taxationSystem))
+                                if (!availableTaxationSystems.Contains(taxationSystem))
                                 {
                                     LogInfo($"DoFfd11Correction: СНО {taxationSystem} не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки", true, "DoFfd11Correction");
                                     throw new DeviceException($"Выбранная СНО не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки");
@@ -3368,14 +3368,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             }
                             else
                             {
-                                if (availableTaxItemIds.Count > 1 || availableTaxItemIds == null)
+                                if (availableTaxationSystems.Count > 1 || availableTaxationSystems == null)
                                 {
                                     LogInfo($"DoFfd11Correction: некорректная настройка СНО, проверьте настройки", true, "DoFfd11Correction");
                                     throw new DeviceException($"Не настроена СНО, проверьте настройки.");
                                 }
                                 else
                                 {
-                                    taxationSystem = uint.Parse(availableTaxItemIds.FirstOrDefault().ToString());
+                                    taxationSystem = uint.Parse(availableTaxationSystems.FirstOrDefault().ToString());
                                     LogInfo($"DoFfd11Correction: СНО в настройках не задана, используем СНО из ККТ: {taxationSystem}", true, "DoFfd11Correction");
                                 }
 
@@ -3390,9 +3390,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         var doctime = DateTime.Parse(task.DocumentDate);
 
                         // Debug diagnostic only: do not affect correction logic.
-                        if (originNameDebug != null)
+                        if (originName != null)
                         {
-                            LogInfo($"Order OriginName: " + originNameDebug, true, Operation);
+                            LogInfo($"Order OriginName: " + originName, true, Operation);
                         }
                         else
                         {
@@ -3400,23 +3400,23 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         }
 
                         originNameSkipResult = $"Ветка проверки настроек печати коррекции пройдена: PrintCorrectionReceipt = {printCorrectionReceipt}; " +
-                            $"PrintCorrectionReceiptSaleSetting = {printCorrectionReceiptSale}; OriginName совпадает с настройкой источников = {printcopy}; " +
+                            $"PrintCorrectionReceiptSaleSetting = {printCorrectionReceiptSale}; OriginName совпадает с настройкой источников = {originListed}; " +
                             $"Тип чека подходит для PrintCorrectionReceipt = {GetP1054(task.DocumentType, task.IsRefund, task.IsBuy) == 2}; " +
                             $"Тип чека подходит для PrintCorrectionReceiptSaleSetting = {GetP1054(task.DocumentType, task.IsRefund, task.IsBuy) == 1}";
 
                         // Suppression needs a listed origin plus either type 2 with
                         // PrintCorrectionReceipt off, or type 1 with PrintCorrectionReceiptSale
                         // off. Other types keep isp1057 at 1.
-                        if (printcopy)
+                        if (originListed)
                         {
                             if ((!printCorrectionReceipt && GetP1054(task.DocumentType, task.IsRefund, task.IsBuy) == 2)
                                 || (!printCorrectionReceiptSale && GetP1054(task.DocumentType, task.IsRefund, task.IsBuy) == 1))
                             {
-                                var decryptTipeReceiptOrig = GetP1054(task.DocumentType, task.IsRefund, task.IsBuy) == 1 ? "PrintCorrectionReceiptSaleSetting" : "PrintCorrectionReceipt";
+                                var suppressingSetting = GetP1054(task.DocumentType, task.IsRefund, task.IsBuy) == 1 ? "PrintCorrectionReceiptSaleSetting" : "PrintCorrectionReceipt";
 
                                 isp1057 = 0; // Печать чека не требуется
-                                receiptPrintResult = $"Нет: печать отключена по настройке {decryptTipeReceiptOrig} = False, источник заказа совпадает с настройкой и тип чека подходит";
-                                LogInfo("DoFfd11Correction: " + receiptPrintResult + ". OriginName = " + (originNameDebug ?? "<null>"), true, Operation);
+                                receiptPrintResult = $"Нет: печать отключена по настройке {suppressingSetting} = False, источник заказа совпадает с настройкой и тип чека подходит";
+                                LogInfo("DoFfd11Correction: " + receiptPrintResult + ". OriginName = " + (originName ?? "<null>"), true, Operation);
 
                             }
                         }
@@ -3555,14 +3555,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 // Starts from the raw marking code and switches to the parsed
                                 // tag2000 part when parsing produced one.
-                                string codeNotMarked = Utils.Create2000TagValue(sale.Ffd12.MarkingCode);
-                                uint codeNotMarkedType = 1;
+                                string markingCodeHex = Utils.Create2000TagValue(sale.Ffd12.MarkingCode);
+                                uint markingCodeType = 1;
 
                                 MData = Extensions.GetMarkingDataExtension.GetMarkingData(sale.Ffd12.MarkingCode);
 
                                 if (!string.IsNullOrEmpty(MData.tag2000))
                                 {
-                                    codeNotMarked = Utils.Create2000TagValue(MData.tag2000);
+                                    markingCodeHex = Utils.Create2000TagValue(MData.tag2000);
                                 }
                                 if (!string.IsNullOrEmpty(MData.tag2108))
                                 {
@@ -3575,15 +3575,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 if (saleMeasureUnit != 0)
                                 {
-                                    codeNotMarkedType = 2;
+                                    markingCodeType = 2;
                                 }
 
 
-                                SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(codeNotMarked, codeNotMarkedType, isp1023, CommodityAmount, saleMeasureUnit)
+                                SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(markingCodeHex, markingCodeType, isp1023, CommodityAmount, saleMeasureUnit)
 
                                 {
-                                    P2000 = codeNotMarked,
-                                    P2003 = codeNotMarkedType,
+                                    P2000 = markingCodeHex,
+                                    P2003 = markingCodeType,
                                     P1023 = CommodityAmount
                                 };
 
@@ -3618,15 +3618,15 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 if ((p1022) && (saleMeasureUnit == 0))
                                 {
                                     addMark.SetMeasuredUnit(isp1291, isp1293);
-                                    codeNotMarkedType = 1;
+                                    markingCodeType = 1;
                                 }
 
                                 _spark.AddItemMark(addMark);
 
-                                SparkCommands.GetTestReqKMCommand testReqKMCommand = new SparkCommands.GetTestReqKMCommand(codeNotMarkedType.ToString(), CommodityAmount)
+                                SparkCommands.GetTestReqKMCommand testReqKMCommand = new SparkCommands.GetTestReqKMCommand(markingCodeType.ToString(), CommodityAmount)
                                 {
                                     P1023 = CommodityAmount,
-                                    P2003 = codeNotMarkedType.ToString()
+                                    P2003 = markingCodeType.ToString()
                                 };
 
                                 _spark.GetTestReqKM(testReqKMCommand);
@@ -3654,7 +3654,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 }
 
                                 SparkCommands.AddItemMarkACommand AddMarkCommand = new SparkCommands.AddItemMarkACommand();
-                                AddMarkCommand.SetTag2007(codeNotMarked, CodeState);
+                                AddMarkCommand.SetTag2007(markingCodeHex, CodeState);
 
                                 _spark.AddItemMarkA(AddMarkCommand);
                             }
@@ -3756,7 +3756,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                         // The summary reports a printed receipt only when printing was requested
                         // for this correction.
-                        originNameSkip = isp1057 != 0;
+                        receiptPrinted = isp1057 != 0;
 
 
                         // Fresh register data, with the Fp from ECorB as the document sign.
@@ -3776,7 +3776,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 {
                     // Same summary as in DoCheque, written on every exit path.
                     string finalOriginNameResult = !orderOriginResolved ? "iOrder: получение не завершено; OriginName: не получен" : originInfo;
-                    LogInfo($"Итог формирования: Вид = Чек Коррекции; Тип = {GetReceiptTypeName(GetP1054(task.DocumentType, task.IsRefund, task.IsBuy))}; " + finalOriginNameResult + $"; {originNameSkipResult}; Напечатан = {(originNameSkip ? "Да (команда драйвера завершена)" : receiptPrintResult)}", true, Operation);
+                    LogInfo($"Итог формирования: Вид = Чек Коррекции; Тип = {GetReceiptTypeName(GetP1054(task.DocumentType, task.IsRefund, task.IsBuy))}; " + finalOriginNameResult + $"; {originNameSkipResult}; Напечатан = {(receiptPrinted ? "Да (команда драйвера завершена)" : receiptPrintResult)}", true, Operation);
                 }
             });
 
