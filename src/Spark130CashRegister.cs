@@ -305,7 +305,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public void Start()
         {
             LogInfo("Spark Device Start");
-            const String Operation = "Start";
 
             // Absent numeric settings become 0 before they are passed to the service constructor.
             int port = (int)(sparkSettings.SparkServicePort?.Value ?? 0);
@@ -407,7 +406,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public void Stop()
         {
             LogInfo($"Device :: '{DeviceName} ({DeviceId})' was stopped.");
-            const String Operation = "Stop";
 
             _state = State.Off;
             _stateComment = "Остановлен";
@@ -423,7 +421,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public void Setup(DeviceSettings newSettings)
         {
             LogInfo($"Device Setup started");
-            const String Operation = "Setup";
 
             // The cast assumes the host passes a CashRegisterSettings; any other type throws
             // InvalidCastException here, before anything changes.
@@ -491,7 +488,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public void RemoveDevice()
         {
             LogInfo($"Device :: '{DeviceName} ({DeviceId})' was removed");
-            const String Operation = "RemoveDevice";
         }
 
         /// <summary>
@@ -596,7 +592,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     PluginHelpers.Debug(Log, $"DoCheque ChequeTask: {chequeTask}");
                     if ((chequeTask.Sales != null) && (chequeTask.Sales.Count > 0))
                     {
-                        var sales = string.Join(", ", chequeTask.Sales);
                         PluginHelpers.Debug(Log, chequeTask.Sales);
                     }
 
@@ -787,7 +782,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             }
                             else
                             {
-                                taxationSystem = uint.Parse(availableTaxationSystems.FirstOrDefault().ToString());
+                                taxationSystem = availableTaxationSystems.FirstOrDefault();
                                 LogInfo($"DoCheque: СНО в настройках не Задана, используем СНО из ККТ: {taxationSystem}", true, Operation);
                             }
 
@@ -904,8 +899,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 {
                                     LogInfo($"DoCheque AddItem Calculate Real Price", true, Operation);
 
-                                    decimal p = sale.Sum.Value;
-                                    decimal salePriceNote = Math.Round(p / sale.Amount.Value, 2, MidpointRounding.AwayFromZero);
+                                    decimal salePriceNote = Math.Round(sale.Sum.Value / sale.Amount.Value, 2, MidpointRounding.AwayFromZero);
                                     decimal saleTotalNote = Math.Round(salePriceNote * saleAmount, 2, MidpointRounding.AwayFromZero);
 
                                     if (saleTotalNote == sale.Sum)
@@ -926,8 +920,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 // Both values go to the register in pennies through ToPennies. Sum
                                 // is used unrounded, so any digits beyond two are truncated there.
-                                uint saleP1079 = (uint)ToPennies(salePrice);
-                                uint saleP1043 = (uint)ToPennies(sale.Sum.Value);
+                                uint saleP1079 = ToPennies(salePrice);
+                                uint saleP1043 = ToPennies(sale.Sum.Value);
 
                                 LogInfo($"Sale [{sale.Name}]: p1079 = {saleP1079}, p1043 = {saleP1043}, " + "GtinCode = " + sale.GtinCode + ", CommodityCode = " + sale.CommodityCode, true, Operation);
 
@@ -966,7 +960,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 if (sale.Ffd12 != null)
                                 {
-                                    var unit = sale.Ffd12.Unit;
                                     isp2108 = sale.Ffd12.Unit;
                                 }
 
@@ -1343,7 +1336,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             FiscalDateTime = fiscalDateTime
                         };
 
-                        var orderId = chequeTask.OrderId;
                         try
                         {
                             operationService.AddOrderExternalData("FiscalData", new ExternalDataItem(JsonConvert.SerializeObject(fiscalData), true), operationService.TryGetOrderById(chequeTask.OrderId), operationService.GetDefaultCredentials());
@@ -1437,10 +1429,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 // The failure result carries current totals, the document sign,
                                 // Success false and the message. It is returned only if the user
                                 // declines another attempt.
-                                var result1 = GetCashRegisterData();
-                                result1.DocumentSign = documentSign;
-                                ((PostResult)result1).Success = false;
-                                ((PostResult)result1).Message = printErrorMessage;
+                                var printFailureResult = GetCashRegisterData();
+                                printFailureResult.DocumentSign = documentSign;
+                                printFailureResult.Success = false;
+                                printFailureResult.Message = printErrorMessage;
 
                                 // A yes answer repeats the loop. printError persists, so once set,
                                 // every later attempt uses Print.
@@ -1448,7 +1440,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 if (!tryPrintAgain)
                                 {
-                                    return result1;
+                                    return printFailureResult;
                                 }
                             }
                         }
@@ -1460,7 +1452,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 }
                 finally
                 {
-                    // В любом случае (Ok, return result1, Exception, early return внутри try) — пишем диагностику.
+                    // В любом случае (Ok, return printFailureResult, Exception, early return внутри try) — пишем диагностику.
                     string finalOriginNameResult = !orderOriginResolved ? "iOrder: получение не завершено; OriginName: не получен" : originInfo;
                     // Runs on every exit path, including exceptions. It reports either the
                     // completed driver command or the last receiptPrintResult text.
@@ -1579,7 +1571,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public CashRegisterResult GetCashRegisterData()
         {
             LogInfo(null, true, "GetCashRegisterData");
-            const String Operation = "GetCashRegisterData";
 
             try
             {
@@ -1604,8 +1595,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 // now.
                 var serialNumber = currentRegisterData.P1013;
                 var count = shstat.Income?.Count != null ? (int?)shstat.Income?.Count : null;
-                var doctype = (int)getDocStatResult.N;
-                var docType = doctype.ToString();
+                var documentNumber = ((int)getDocStatResult.N).ToString();
                 var clockCurrent = date.Dt;
                 // Kktrc 506 raises a warning, while 500 and 501 raise errors; each message is
                 // shown for 30 seconds.
@@ -1669,7 +1659,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                 // The sale count comes from the income count and stays null when there is no
                 // income data.
-                var cashRegisterData = new CashRegisterResult(expectedCashBalanceInCashDrawer, cashRegCashSum, shift, serialNumber, docType, count, null, clockCurrent, shiftSaleCountForReport, fiscalStorageNumber, showNeedChangeRoll);
+                var cashRegisterData = new CashRegisterResult(expectedCashBalanceInCashDrawer, cashRegCashSum, shift, serialNumber, documentNumber, count, null, clockCurrent, shiftSaleCountForReport, fiscalStorageNumber, showNeedChangeRoll);
 
                 return cashRegisterData;
             }
@@ -2029,7 +2019,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 try
                                 {
-                                    var fnstate = _spark.GetFNSt();
+                                    _spark.GetFNSt();
                                 }
                                 catch (Spark130.FFD12.Plugin.Exceptions.SparkService.RcErrorException ex) when (ex.Rc == 11)
                                 {
@@ -3145,7 +3135,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     SparkCommands.GetFNStResult stResult = _spark.GetFNSt();
                     // The last document number from GetFNSt is passed to GetFDocFull. The reply is
                     // not inspected, and the returned document only reports that number.
-                    var printFd = _spark.GetFDocFull(stResult.Fdn);
+                    _spark.GetFDocFull(stResult.Fdn);
 
                     LogInfo($"DirectIo PrintLastFdCommand Ok", true, Operation);
 
@@ -3161,11 +3151,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     // Both the Latin T and the Cyrillic Т date separators are replaced with a
                     // space for display.
-                    var document = new XElement("doc", new XElement("center", "ДАТА: ", date.Dt.Replace("T", " ").Replace("Т", " ").ToString()));
+                    var document = new XElement("doc", new XElement("center", "ДАТА: ", date.Dt.Replace("T", " ").Replace("Т", " ")));
 
                     answer = new Dictionary<string, string>()
                     {
-                        { "Дата/Время ККТ", "Дата/Время ККТ " + date.Dt.Replace("T", " ").Replace("Т", " ").ToString() }
+                        { "Дата/Время ККТ", "Дата/Время ККТ " + date.Dt.Replace("T", " ").Replace("Т", " ") }
                     };
 
                     result.Document = document;
@@ -3185,13 +3175,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     var document = new XElement("doc", new XElement("center", $"Чек отменен. Код ответа ККТ: {cancelFD.Rc}"));
 
-                    var result1 = new DirectIoResult
+                    return new DirectIoResult
                     {
                         ResultData = data,
                         Document = document
                     };
-
-                    return result1;
                 }
                 else if (task.CommandCode == "CRep")
                 {
@@ -3208,13 +3196,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     var document = new XElement("doc", new XElement("center", $"Отчет о состоянии расчетов напечатан. ФД N: {cRep.Fd}"));
 
-                    var result1 = new DirectIoResult
+                    return new DirectIoResult
                     {
                         ResultData = data,
                         Document = document
                     };
-
-                    return result1;
                 }
             }
             catch (Exception ex)
@@ -3375,7 +3361,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 }
                                 else
                                 {
-                                    taxationSystem = uint.Parse(availableTaxationSystems.FirstOrDefault().ToString());
+                                    taxationSystem = availableTaxationSystems.FirstOrDefault();
                                     LogInfo($"DoFfd11Correction: СНО в настройках не задана, используем СНО из ККТ: {taxationSystem}", true, "DoFfd11Correction");
                                 }
 
@@ -3472,8 +3458,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             {
                                 LogInfo($"DoFfd11Correction AddItem Calculate Real Price", true, Operation);
 
-                                decimal p = sale.Sum.Value;
-                                decimal salePriceNote = Math.Round(p / sale.Amount.Value, 2, MidpointRounding.AwayFromZero);
+                                decimal salePriceNote = Math.Round(sale.Sum.Value / sale.Amount.Value, 2, MidpointRounding.AwayFromZero);
                                 decimal saleTotalNote = Math.Round(salePriceNote * saleAmount, 2, MidpointRounding.AwayFromZero);
 
                                 if (saleTotalNote == sale.Sum)
@@ -3523,7 +3508,6 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             {
                                 paymentMeasureUnitType = product.MeasuringUnit.Name;
 
-                                var code = product.MeasuringUnit.Code;
                                 saleMeasureUnit = 0;
                             }
 
@@ -3844,12 +3828,12 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     testMarkCommand.SetMeasuredUnit(isp1291, isp1293);
                 }
 
-                SparkCommands.TestMarkResult result1 = _spark.TestMark(testMarkCommand);
-                CheckMarkingResult.OnlineValidationErrorDescription = result1.Error;
+                SparkCommands.TestMarkResult testMarkResult = _spark.TestMark(testMarkCommand);
+                CheckMarkingResult.OnlineValidationErrorDescription = testMarkResult.Error;
 
-                CheckMarkingResult.LocalValidateResult = Convert.ToInt32(result1.p2004, 16);
+                CheckMarkingResult.LocalValidateResult = Convert.ToInt32(testMarkResult.p2004, 16);
 
-                if (result1.Rezult == "1")
+                if (testMarkResult.Rezult == "1")
                 {
                     SparkCommands.GetTestReqKMCommand testReqKMCommand = new SparkCommands.GetTestReqKMCommand(isp2003, isp1023)
                     {
@@ -3862,14 +3846,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         testReqKMCommand.SetMeasuredUnit(isp1291, isp1293);
                     }
 
-                    SparkCommands.GetTestReqKMResult result = _spark.GetTestReqKM(testReqKMCommand);
-                    CheckMarkingResult.OnlineValidationErrorDescription = result.Error;
+                    SparkCommands.GetTestReqKMResult testReqKMResult = _spark.GetTestReqKM(testReqKMCommand);
+                    CheckMarkingResult.OnlineValidationErrorDescription = testReqKMResult.Error;
 
-                    CheckMarkingResult.ItemProcessCode = Convert.ToInt32(result.p2005, 16);
-                    CheckMarkingResult.MarkingCodeType = Convert.ToInt32(result.p2100, 16);
-                    CheckMarkingResult.MarkingParseResult = Convert.ToInt32(result.p2105, 16);
-                    CheckMarkingResult.OnlineValidateResult = Convert.ToInt32(result.p2106, 16);
-                    CheckMarkingResult.ItemStatusCode = Convert.ToInt32(result.p2109, 16);
+                    CheckMarkingResult.ItemProcessCode = Convert.ToInt32(testReqKMResult.p2005, 16);
+                    CheckMarkingResult.MarkingCodeType = Convert.ToInt32(testReqKMResult.p2100, 16);
+                    CheckMarkingResult.MarkingParseResult = Convert.ToInt32(testReqKMResult.p2105, 16);
+                    CheckMarkingResult.OnlineValidateResult = Convert.ToInt32(testReqKMResult.p2106, 16);
+                    CheckMarkingResult.ItemStatusCode = Convert.ToInt32(testReqKMResult.p2109, 16);
                 }
 
                 // Set to false at the end of every run that reaches this line.
@@ -4025,8 +4009,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         /// </summary>
         private decimal? FromPennies(decimal? value)
         {
-            var moduleVariable = (int)100;
-            return value != null ? value / moduleVariable : null;
+            return value != null ? value / 100 : null;
         }
 
         public void DoFfd10Correction(Ffd10CorrectionTask task, IUser cashier, IViewManager viewManager)
