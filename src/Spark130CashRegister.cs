@@ -357,8 +357,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     try
                     {
                         // Version data is only logged; nothing else reads it.
-                        var type = _spark.GetVerKKT();
-                        LogInfo("Device Name: " + type.Name + ", Device ID: " + type.Id + ", " + $"Printer Model: {type.Model}, " + "FW Ver: " + type.Ver);
+                        var version = _spark.GetVerKKT();
+                        LogInfo("Device Name: " + version.Name + ", Device ID: " + version.Id + ", " + $"Printer Model: {version.Model}, " + "FW Ver: " + version.Ver);
                         // Reading .Value on every setting here assumes all of them are present. A
                         // null one throws and is caught below, where it is logged as a data read
                         // failure.
@@ -1579,7 +1579,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 var date = _spark.GetDt();
                 SparkCommands.GetPrnStResult getPrnStResult = _spark.GetPrnSt();
 
-                SparkCommands.GetFNStResult getFnStatResult = _spark.GetFNSt();
+                SparkCommands.GetFNStResult getFnStResult = _spark.GetFNSt();
 
                 // Revenue is income total minus refund total, converted from pennies. A null
                 // income total stays null through the subtraction and is later replaced by 0, so
@@ -1625,7 +1625,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     PluginContext.Operations.AddErrorMessage(warningMessage, DeviceName, TimeSpan.FromSeconds(30));
                 }
 
-                string fiscalStorageNumber = getFnStatResult.P1041.ToString();
+                string fiscalStorageNumber = getFnStResult.P1041.ToString();
 
                 // Deposit and withdrawal totals for this shift number. Their difference overwrites
                 // devicePayInCashSum, which later status calls read.
