@@ -69,7 +69,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
         SC.EChResult ECh(SC.EChCommand command);
 
-        SC.CChResult ССh();
+        SC.CChResult CCh();
 
         SC.FChResult FCh();
 

@@ -928,7 +928,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         }
                     }
 
-                    var cch = _spark.ССh();
+                    var cch = _spark.CCh();
 
                     var stat = _spark.GetFNSt();
 

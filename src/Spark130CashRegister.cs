@@ -1321,7 +1321,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                         // The closing call returns Fd, Fp and the document date and time; GetFNSt
                         // supplies P1041 for the stored record.
-                        closeCheck = _spark.ССh();
+                        closeCheck = _spark.CCh();
                         SparkCommands.GetFNStResult fn_state = _spark.GetFNSt();
                         fiscalNumber = closeCheck.Fd;
                         fiscalDocNumber = closeCheck.Fp.ToString();

@@ -117,7 +117,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             return new EChResult();
         }
 
-        public CChResult ССh() {
+        public CChResult CCh() {
             LogInfo();
             return new CChResult();
         }

@@ -278,7 +278,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         /// <summary>
         /// Открытие кассового чека коррекции
         /// </summary>
-        public SparkCommands.CChResult ССh()
+        public SparkCommands.CChResult CCh()
         {
             var command = new SparkCommands.CChCommand();
             return Request<SparkCommands.CChCommand, SparkCommands.CChResult>(command);
