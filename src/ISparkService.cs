@@ -30,7 +30,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         /// The value is passed as a string, not a System.DateTime, so its format is left to the
         /// implementation.
         /// </summary>
-        SC.SetDtResult SetDt(string DateTime);
+        SC.SetDtResult SetDt(string dateTime);
 
         SC.GetShStatResult GetShStat(uint mod, uint print);
 

@@ -27,7 +27,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             return new GetDtResult();
         }
 
-        public SetDtResult SetDt(string DateTime) {
+        public SetDtResult SetDt(string dateTime) {
             LogInfo();
             return new SetDtResult();
         }

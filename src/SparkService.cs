@@ -100,9 +100,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         /// <summary>
         /// Установка текущей даты и времени
         /// </summary>
-        public SparkCommands.SetDtResult SetDt(string DateTime)
+        public SparkCommands.SetDtResult SetDt(string dateTime)
         {
-            var command = new SparkCommands.SetDtCommand(DateTime);
+            var command = new SparkCommands.SetDtCommand(dateTime);
             return Request<SparkCommands.SetDtCommand, SparkCommands.SetDtResult>(command);
         }
 
