@@ -539,7 +539,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             const int retryTimeCount = 5;
             int currentTimeCount = 0;
 
-            bool needToLib = false;
+            bool needInitialize = false;
             bool initialized = false;
 
             TResult responseObj;
@@ -548,26 +548,26 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             {
                 try
                 {
-                    if (needToLib)
+                    if (needInitialize)
                     {
                         Initialize();
                         initialized = true;
                     }
 
-                    string responseXmlObj = Utils.SerializeXml<TCommand>(command);
+                    string commandXml = Utils.SerializeXml<TCommand>(command);
                     int responseCapacity = _responseLength;
                     StringBuilder responseString = new StringBuilder(responseCapacity);
                     try
                     {
-                        PluginContext.Log.Info($"{nameof(SparkService)}: –> " + responseXmlObj);
+                        PluginContext.Log.Info($"{nameof(SparkService)}: –> " + commandXml);
                     }
                     catch (InvalidOperationException ex)
                     {
                         LogException(ex);
                     }
 
-                    var cout = responseXmlObj.Replace("&amp;", "&");
-                    var result = _provider.Request(Id, cout, 0, responseString, ref responseCapacity);
+                    var request = commandXml.Replace("&amp;", "&");
+                    var result = _provider.Request(Id, request, 0, responseString, ref responseCapacity);
 
                     try
                     {
@@ -726,7 +726,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     //Если ошибка драйвера и инициализации ещё не было, необходимо инициализироваться
                     if (ex is SparkLibException && !initialized)
                     {
-                        needToLib = true;
+                        needInitialize = true;
                     }
 
                     //Если попыток больше нет или не можем повторить - выходим
