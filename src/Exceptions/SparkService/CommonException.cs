@@ -22,26 +22,26 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Exceptions.SparkService
             Response = response;
         }
 
-        public CommonException(CommandResultBase command, string response)
+        public CommonException(CommandResultBase result, string response)
         {
             Response = response;
-            Rc = command.Rc;
-            // The storage code is taken from the command's hex-string form, so it is kept as a
+            Rc = result.Rc;
+            // The storage code is taken from the result's hex-string form, so it is kept as a
             // string while Kktrc stays an int.
-            Fnrc = command.FnrcHex;
-            Kktrc = command.Kktrc;
-            Tag = command.Tag;
-            Parameter = command.Parameter;
+            Fnrc = result.FnrcHex;
+            Kktrc = result.Kktrc;
+            Tag = result.Tag;
+            Parameter = result.Parameter;
         }
 
-        public CommonException(string message, CommandResultBase command, string response) : base(message)
+        public CommonException(string message, CommandResultBase result, string response) : base(message)
         {
             Response = response;
-            Rc = command.Rc;
-            Fnrc = command.FnrcHex;
-            Kktrc = command.Kktrc;
-            Tag = command.Tag;
-            Parameter = command.Parameter;
+            Rc = result.Rc;
+            Fnrc = result.FnrcHex;
+            Kktrc = result.Kktrc;
+            Tag = result.Tag;
+            Parameter = result.Parameter;
         }
 
         public CommonException(string message, int rc, string response) : base(message)

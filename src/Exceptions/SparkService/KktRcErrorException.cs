@@ -12,11 +12,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Exceptions.SparkService
     [Serializable]
     public class KktRcErrorException : CommonException
     {
-        public KktRcErrorException(CommandResultBase command, string response) : base(command, response)
+        public KktRcErrorException(CommandResultBase result, string response) : base(result, response)
         {
         }
 
-        public KktRcErrorException(string message, CommandResultBase command, string response) : base(message, command,
+        public KktRcErrorException(string message, CommandResultBase result, string response) : base(message, result,
             response)
         {
         }

@@ -11,11 +11,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Exceptions.SparkService
     [Serializable]
     public class RcErrorException : CommonException
     {
-        public RcErrorException(CommandResultBase command, string response) : base(command, response)
+        public RcErrorException(CommandResultBase result, string response) : base(result, response)
         {
         }
 
-        public RcErrorException(string message, CommandResultBase command, string response) : base(message, command,
+        public RcErrorException(string message, CommandResultBase result, string response) : base(message, result,
             response)
         {
         }
