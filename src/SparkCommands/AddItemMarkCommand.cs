@@ -43,9 +43,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
 			return P1291 != null;
 		}
 
-		public void SetMeasuredUnit(string numenator, string denominator)
+		public void SetMeasuredUnit(string numerator, string denominator)
 		{
-			P1291 = new AddItemMarkP1291Tag(numenator, denominator);
+			P1291 = new AddItemMarkP1291Tag(numerator, denominator);
 		}
 	}
 

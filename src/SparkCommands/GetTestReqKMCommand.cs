@@ -69,9 +69,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
             return P1291 != null;
         }
 
-        public void SetMeasuredUnit(string numenator, string denominator)
+        public void SetMeasuredUnit(string numerator, string denominator)
         {
-            P1291 = new P1291Tag(numenator, denominator);
+            P1291 = new P1291Tag(numerator, denominator);
         }
     }
 
@@ -82,9 +82,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         {
         }
 
-        public P1291Tag(string numenator, string denominator)
+        public P1291Tag(string numerator, string denominator)
         {
-            P1293 = numenator;
+            P1293 = numerator;
             P1294 = denominator;
         }
 

@@ -70,11 +70,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         }
 
         /// <summary>
-        /// Replaces any earlier tag; numenator becomes p1293 and denominator becomes p1294.
+        /// Replaces any earlier tag; numerator becomes p1293 and denominator becomes p1294.
         /// </summary>
-        public void SetMeasuredUnit(string numenator, string denominator)
+        public void SetMeasuredUnit(string numerator, string denominator)
         {
-            P1291 = new TestP1291Tag(numenator, denominator);
+            P1291 = new TestP1291Tag(numerator, denominator);
         }
     }
     
@@ -89,9 +89,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         /// </summary>
         public TestP1291Tag() { }
 
-        public TestP1291Tag(string numenator, string denominator)
+        public TestP1291Tag(string numerator, string denominator)
         {
-            P1293 = numenator;
+            P1293 = numerator;
             P1294 = denominator;
         }
 
@@ -103,7 +103,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
 
         /// <summary>
         /// XmlSerializer calls this by name and omits the p1293 element when it returns false, so a
-        /// tag built with a null numenator writes only p1294.
+        /// tag built with a null numerator writes only p1294.
         /// </summary>
         public bool ShouldSerializeP1293()
         {
