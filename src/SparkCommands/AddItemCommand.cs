@@ -346,7 +346,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
 
 		[XmlElement(ElementName = "p1265")]
 		public string P1265 { get; set; }
-		public bool ShouldSerializeP12653()
+		public bool ShouldSerializeP1265()
 		{
             return P1265 != null;
 		}

@@ -64,7 +64,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
             P1023 = p1023;
         }
 
-        public bool ShouldSerializeP1293()
+        public bool ShouldSerializeP1291()
         {
             return P1291 != null;
         }
@@ -94,7 +94,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         [XmlElement(ElementName = "p1293")]
         public string P1293 { get; set; }
 
-        public bool ShouldSerializeP11293()
+        public bool ShouldSerializeP1293()
         {
             return P1293 != null;
         }
@@ -105,7 +105,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         [XmlElement(ElementName = "p1294")]
         public string P1294 { get; set; }
 
-        public bool ShouldSerializeP11294()
+        public bool ShouldSerializeP1294()
         {
             return P1294 != null;
         }

@@ -64,7 +64,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         [XmlElement("p1291")]
         public TestP1291Tag P1291 {get; set; }
 
-        public bool ShouldSerializeP1293()
+        public bool ShouldSerializeP1291()
         {
             return P1291 != null;
         }
