@@ -6,10 +6,6 @@ using System.Xml.Serialization;
 
 namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
 {
-    /// <summary>
-    /// Property Str is filled from the Npr element, so search by tag name rather than by property
-    /// name.
-    /// </summary>
     [XmlRoot("Total")]
     public class TotalResult : CommandResultBase
     {
@@ -17,7 +13,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         /// Номер чека с начала смены 
         /// </summary>
         [XmlElement("Npr")]
-        public uint Str { get; set; }
+        public uint Npr { get; set; }
 
         /// <summary>
         /// Сумма чека без округления 
