@@ -64,14 +64,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
             P1023 = p1023;
         }
 
-        public bool ShouldSerializeP1293()
+        public bool ShouldSerializeP1291()
         {
             return P1291 != null;
         }
 
-        public void SetMeasuredUnit(string numenator, string denominator)
+        public void SetMeasuredUnit(string numerator, string denominator)
         {
-            P1291 = new P1291Tag(numenator, denominator);
+            P1291 = new P1291Tag(numerator, denominator);
         }
     }
 
@@ -82,9 +82,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         {
         }
 
-        public P1291Tag(string numenator, string denominator)
+        public P1291Tag(string numerator, string denominator)
         {
-            P1293 = numenator;
+            P1293 = numerator;
             P1294 = denominator;
         }
 
@@ -94,7 +94,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         [XmlElement(ElementName = "p1293")]
         public string P1293 { get; set; }
 
-        public bool ShouldSerializeP11293()
+        public bool ShouldSerializeP1293()
         {
             return P1293 != null;
         }
@@ -105,7 +105,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.SparkCommands
         [XmlElement(ElementName = "p1294")]
         public string P1294 { get; set; }
 
-        public bool ShouldSerializeP11294()
+        public bool ShouldSerializeP1294()
         {
             return P1294 != null;
         }
