@@ -123,7 +123,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         private bool printQuantity => !(sparkSettings.DoNotPrintQuantity?.Value ?? false);
         private bool useP1084 => sparkSettings.Use1084?.Value ?? true;
         private bool useTextBlocks => sparkSettings.UseTextBlocks?.Value ?? true;
-        private bool setDateTime => sparkSettings.CorrectDeteTime?.Value ?? true;
+        private bool setDateTime => sparkSettings.CorrectDateTime?.Value ?? true;
         private bool useFullCashierName => sparkSettings.PrintFullCashierName?.Value ?? false;
         private string printdiscount => sparkSettings.PrintDiscount.Values.First(value => value.IsDefault).Name;
         private string printincrease => sparkSettings.PrintIncrease.Values.First(value => value.IsDefault).Name;
@@ -195,7 +195,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 + string.Format("SparkFont0Width: '{0}', ", sparkSettings.SparkFont0Width.Value)
                                 + string.Format("SparkFont1Width: '{0}', ", sparkSettings.SparkFont1Width.Value)
                                 + string.Format("SparkFont2Size: '{0}', ", sparkSettings.SparkFont2Size.Value)
-                                + string.Format("CorrectDateTime: '{0}', ", sparkSettings.CorrectDeteTime.Value)
+                                + string.Format("CorrectDateTime: '{0}', ", sparkSettings.CorrectDateTime.Value)
                                 + string.Format("Use1084: '{0}', ", sparkSettings.Use1084.Value)
                                 + string.Format("IgnoreNPESensorError: '{0}', ", sparkSettings.IgnoreNPESensorError.Value)
                                 + string.Format("IgnorePaperensorError: '{0}', ", sparkSettings.IgnorePaperSensorError.Value)
@@ -266,7 +266,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 || sparkSettings.UseTextBlocks.Value != newSparkSettings.UseTextBlocks.Value
                 || sparkSettings.SparkFont1Width.Value != newSparkSettings.SparkFont1Width.Value
                 || sparkSettings.SparkFont0Width.Value != newSparkSettings.SparkFont0Width.Value
-                || sparkSettings.CorrectDeteTime.Value != newSparkSettings.CorrectDeteTime.Value
+                || sparkSettings.CorrectDateTime.Value != newSparkSettings.CorrectDateTime.Value
                 || sparkSettings.CorrectionAddress.Value != newSparkSettings.CorrectionAddress.Value
                 || sparkSettings.CorrectionPlace.Value != newSparkSettings.CorrectionPlace.Value
                 || sparkSettings.DoNotPrintQuantity.Value != newSparkSettings.DoNotPrintQuantity.Value
@@ -305,7 +305,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     + string.Format("SparkFont0Width: '{0}', ", sparkSettings.SparkFont0Width.Value)
                     + string.Format("SparkFont1Width: '{0}', ", sparkSettings.SparkFont1Width.Value)
                     + string.Format("SparkFont2Size: '{0}', ", sparkSettings.SparkFont2Size.Value)
-                    + string.Format("CorrectDateTime: '{0}', ", sparkSettings.CorrectDeteTime.Value)
+                    + string.Format("CorrectDateTime: '{0}', ", sparkSettings.CorrectDateTime.Value)
                     + string.Format("Use1084: '{0}', ", sparkSettings.Use1084.Value)
                     + string.Format("UseTextBlocks: '{0}', ", sparkSettings.UseTextBlocks.Value)
                     + string.Format("IgnoreNPESensorError: '{0}', ", sparkSettings.IgnoreNPESensorError.Value)

@@ -41,10 +41,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public DeviceBooleanSetting IgnorePaperSensorError => GetSetting<DeviceBooleanSetting>("IgnorePaperSensorError");
         public DeviceBooleanSetting IgnoreCoverOpenError => GetSetting<DeviceBooleanSetting>("IgnoreCoverOpenError");
         /// <summary>
-        /// Reads the key "CorrectDateTime", which is the Name given to CorrectDeteTimeSetting
-        /// below, so the property name and the key differ.
+        /// Reads the key "CorrectDateTime", which is the Name given to CorrectDateTimeSetting
+        /// below.
         /// </summary>
-        public DeviceBooleanSetting CorrectDeteTime => GetSetting<DeviceBooleanSetting>("CorrectDateTime");
+        public DeviceBooleanSetting CorrectDateTime => GetSetting<DeviceBooleanSetting>("CorrectDateTime");
         public DeviceBooleanSetting Use1084 => GetSetting<DeviceBooleanSetting>("Use1084");
         public DeviceBooleanSetting UseTextBlocks => GetSetting<DeviceBooleanSetting>("UseTextBlocks");
         public DeviceBooleanSetting DoNotPrintQuantity => GetSetting<DeviceBooleanSetting>("DoNotPrintQuantity");
@@ -83,7 +83,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public DeviceNumberSetting SparkFont1Width => GetSetting<DeviceNumberSetting>("SparkFont1Width");
 
         /// <summary>
-        /// Reads the key "SparkFont2Size", which is the Name given to SparkFontSizeSetting.
+        /// Reads the key "SparkFont2Size", which is the Name given to SparkFont2SizeSetting.
         /// </summary>
         public DeviceNumberSetting SparkFont2Size => GetSetting<DeviceNumberSetting>("SparkFont2Size");
 
@@ -117,8 +117,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public static readonly DeviceNumberSetting SparkLibResponseLengthSetting;
         public static readonly DeviceNumberSetting SparkFont0WidthSetting;
         public static readonly DeviceNumberSetting SparkFont1WidthSetting;
-        public static readonly DeviceNumberSetting SparkFontSizeSetting;
-        public static readonly DeviceBooleanSetting CorrectDeteTimeSetting;
+        public static readonly DeviceNumberSetting SparkFont2SizeSetting;
+        public static readonly DeviceBooleanSetting CorrectDateTimeSetting;
         public static readonly DeviceBooleanSetting Use1084Setting;
         public static readonly DeviceBooleanSetting UseTextBlocksSetting;
         public static readonly DeviceBooleanSetting IgnoreNPESensorErrorSetting;
@@ -132,8 +132,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         public static readonly DeviceBooleanSetting PrintOrderNumberSetting;
         public static readonly DeviceBooleanSetting PrintCashNumberSetting;
         public static readonly DeviceBooleanSetting PrintFullCashierNameSetting;
-        public static readonly DeviceCustomEnumSetting PrintDiscountSettingg;
-        public static readonly DeviceCustomEnumSetting PrintIncreaseSettingg;
+        public static readonly DeviceCustomEnumSetting PrintDiscountSetting;
+        public static readonly DeviceCustomEnumSetting PrintIncreaseSetting;
         public static readonly DeviceBooleanSetting PrintCorrectionReceiptSetting;
         public static readonly DeviceBooleanSetting PrintRefundReceiptSetting;
         public static readonly DeviceBooleanSetting PrintCorrectionReceiptSaleSetting;
@@ -220,9 +220,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 SettingKind = DeviceNumberSettingKind.Simple
             };
 
-            // Assigned to SparkFontSizeSetting but keyed "SparkFont2Size", the key the
+            // Assigned to SparkFont2SizeSetting and keyed "SparkFont2Size", the key the
             // SparkFont2Size property looks up.
-            SparkFontSizeSetting = new DeviceNumberSetting
+            SparkFont2SizeSetting = new DeviceNumberSetting
             {
                 Name = "SparkFont2Size",
                 Value = DefaultFont2Size,
@@ -235,7 +235,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
             // For the boolean descriptors, Value is the initial state; time correction starts
             // enabled.
-            CorrectDeteTimeSetting = new DeviceBooleanSetting
+            CorrectDateTimeSetting = new DeviceBooleanSetting
             {
                 Name = "CorrectDateTime",
                 Value = true,
@@ -339,7 +339,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
             // A list-style enum with three choices: Total, Unit and Disabled. Exactly one choice,
             // Disabled, has IsDefault set to true.
-            PrintDiscountSettingg = new DeviceCustomEnumSetting
+            PrintDiscountSetting = new DeviceCustomEnumSetting
             {
                 Name = "PrintDiscount",
                 Label = "Печатать скидку",
@@ -354,7 +354,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
             // Same three choices and the same default as the discount setting, but built as a
             // separate list, so editing one descriptor's values leaves the other unchanged.
-            PrintIncreaseSettingg = new DeviceCustomEnumSetting
+            PrintIncreaseSetting = new DeviceCustomEnumSetting
             {
                 Name = "PrintIncrease",
                 Label = "Печатать надбавку",
