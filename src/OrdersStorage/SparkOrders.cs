@@ -261,7 +261,7 @@ CREATE TABLE IF NOT EXISTS Orders (
         /// mapping errors, are logged and turned into null, so the caller cannot tell a failure
         /// from no match.
         /// </summary>
-        public Orders FindPayIn1(int shiftNumber)
+        public Orders FindFirstPayIn(int shiftNumber)
         {
             return ExecuteDatabaseOperation(() =>
             {
@@ -434,7 +434,7 @@ CREATE TABLE IF NOT EXISTS Orders (
         /// Overwrites, rather than adds to, the PayIn of the row whose Id matches order.Id, and
         /// stamps EditTimeStamp with the current UTC time. An Id with no row changes nothing and
         /// raises no error, so order should come from a stored row, such as the result of
-        /// InsertOrder or FindPayIn1. The in-memory order is changed only after the UPDATE ran, so
+        /// InsertOrder or FindFirstPayIn. The in-memory order is changed only after the UPDATE ran, so
         /// a failure leaves it as it was.
         /// </summary>
         public void UpdatePayIn(Orders order, decimal payInSum)
