@@ -638,7 +638,7 @@ VALUES (@ShiftNumber, @ShiftClose, @PayIn, @PayOut, @TotalPayIn, @TotalCashFromK
         }
 
         /// <summary>
-        /// Runs func under lockShiftControlDBContext1, so value-returning operations on one
+        /// Runs func under valueOperationLock, so value-returning operations on one
         /// instance run one at a time. The caller name comes from the stack frame one level up,
         /// such as FindCash, and is used only in log lines. Any escaping exception is logged with
         /// its whole inner chain and rethrown as a plain Exception with a fixed message, with the
@@ -649,7 +649,7 @@ VALUES (@ShiftNumber, @ShiftClose, @PayIn, @PayOut, @TotalPayIn, @TotalCashFromK
             var callerMethodName = new StackTrace().GetFrame(1).GetMethod().Name;
             try
             {
-                lock (lockShiftControlDBContext1)
+                lock (valueOperationLock)
                 {
                     PluginHelpers.Debug(PluginContext.Log, $"Sql.{callerMethodName}  :: started.");
                     PluginHelpers.Debug(Log, $"Sql.{callerMethodName}  :: finished.");
@@ -666,11 +666,11 @@ VALUES (@ShiftNumber, @ShiftClose, @PayIn, @PayOut, @TotalPayIn, @TotalCashFromK
         /// <summary>
         /// Instance field, so separate SparkOrders objects do not exclude each other.
         /// </summary>
-        private object lockShiftControlDBContext1 = new object();
+        private object valueOperationLock = new object();
 
         /// <summary>
         /// Void counterpart used by UpdatePayIn, UpdateShiftClose and CleanupOldData. It locks
-        /// lockShiftControlDBContext2, a different object from the one used by the value-returning
+        /// voidOperationLock, a different object from the one used by the value-returning
         /// overload, and wraps failures the same way.
         /// </summary>
         private void ExecuteDatabaseOperation(Action action)
@@ -678,7 +678,7 @@ VALUES (@ShiftNumber, @ShiftClose, @PayIn, @PayOut, @TotalPayIn, @TotalCashFromK
             var callerMethodName = new StackTrace().GetFrame(1).GetMethod().Name;
             try
             {
-                lock (lockShiftControlDBContext2)
+                lock (voidOperationLock)
                 {
                     action();
                 }
@@ -690,7 +690,7 @@ VALUES (@ShiftNumber, @ShiftClose, @PayIn, @PayOut, @TotalPayIn, @TotalCashFromK
             }
         }
 
-        private object lockShiftControlDBContext2 = new object();
+        private object voidOperationLock = new object();
 
         /// <summary>
         /// Exception.ToString already includes inner exceptions, so each inner one appears again:
