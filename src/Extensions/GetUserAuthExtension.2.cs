@@ -66,8 +66,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions {
         }
 
         private static string GetPinFromUser(IUser user) {
-            if (user.PublicExternalData.TryGetValue(pinKey, out var witness)) {
-                return Encoding.UTF8.GetString(Convert.FromBase64String(witness));
+            if (user.PublicExternalData.TryGetValue(pinKey, out var base64Pin)) {
+                return Encoding.UTF8.GetString(Convert.FromBase64String(base64Pin));
             }
 
             return null;
