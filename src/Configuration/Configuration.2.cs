@@ -5,7 +5,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Configuration {
         public static string FFD12GtinString { get; private set; }
 
         public static void LoadConfig() {
-            var gtinEmulationParameter = AppConfig.Data.CustomDriverParameters.CustomDriverParameterList.FirstOrDefault(cnl => cnl.Name.Equals("GTINCodeEmulation"));
+            var gtinEmulationParameter = AppConfig.Data.CustomDriverParameters.CustomDriverParameterList.FirstOrDefault(parameter => parameter.Name.Equals("GTINCodeEmulation"));
             if (gtinEmulationParameter != null) {
                 FFD12GtinString = gtinEmulationParameter.Value;
             }

@@ -20,7 +20,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Configuration
             // Reading CustomDriverParameterList runs the static constructor of
             // CustomDriverParameters, which loads the section. The name comparison is ordinal and
             // case-sensitive.
-            var customGTINCode = CustomDriverParameters.CustomDriverParameterList.FirstOrDefault(cnl => cnl.Name.Equals("GTINCodeEmulation"));
+            var customGTINCode = CustomDriverParameters.CustomDriverParameterList.FirstOrDefault(parameter => parameter.Name.Equals("GTINCodeEmulation"));
             if (customGTINCode != null)
             {
                 FFD12GtinString = customGTINCode.Value;

@@ -20,8 +20,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.AppConfig.Data {
         static CustomDriverParameters() {
             CashRegisterConfigurationSection config = ConfigurationManager.GetSection(CashRegisterConfigurationSection.SectionName) as CashRegisterConfigurationSection;
             if (config != null) {
-                foreach (CustomDriverParameterElement cnl in config.CustomDriverParameters) {
-                    AddCustomDriverParameter(new CustomDriverParameter(cnl.Name, cnl.Value));
+                foreach (CustomDriverParameterElement element in config.CustomDriverParameters) {
+                    AddCustomDriverParameter(new CustomDriverParameter(element.Name, element.Value));
                 }
             }
         }
@@ -30,8 +30,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.AppConfig.Data {
 
         public static IEnumerable<CustomDriverParameter> CustomDriverParameterList {
             get {
-                foreach (CustomDriverParameter cnl in _customDriverParameterList) {
-                    yield return cnl;
+                foreach (CustomDriverParameter item in _customDriverParameterList) {
+                    yield return item;
                 }
             }
         }
