@@ -30,14 +30,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
 
         /// <summary>
-        /// This overload writes regardless of DebugMode. The caller attributes fill className with
+        /// This overload writes regardless of DebugMode. The caller attributes fill memberName with
         /// the calling member's name and filename with its full path, of which only the file name
         /// is printed.
         /// </summary>
-        public static void Debug(this ILog log, object data, int logLevel = 2, [CallerMemberName] string className = "", [CallerLineNumber] long lineNumber = 0, [CallerFilePath] string filename = "")
+        public static void Debug(this ILog log, object data, int logLevel = 2, [CallerMemberName] string memberName = "", [CallerLineNumber] long lineNumber = 0, [CallerFilePath] string filename = "")
         {
             var message = JsonConvert.SerializeObject(data, jsonSerializerSettings);
-            log.Info($"(DEBUG) {className} (file:{Path.GetFileName(filename)} , line {lineNumber}) :: {message}");
+            log.Info($"(DEBUG) {memberName} (file:{Path.GetFileName(filename)} , line {lineNumber}) :: {message}");
         }
 
         /// <summary>
