@@ -65,7 +65,7 @@ namespace SqliteSupport
                 {
                     const string providerName = "SQLite Data Provider";
                     const string providerDescription = ".NET Framework Data Provider for SQLite";
-                    const string providerNameString = "System.Data.SQLite.SQLiteFactory, System.Data.SQLite";
+                    const string providerTypeName = "System.Data.SQLite.SQLiteFactory, System.Data.SQLite";
 
                     // The system.data section is exposed as a DataSet whose first table holds the
                     // provider rows: name, description, invariant name and type name, in the
@@ -91,7 +91,7 @@ namespace SqliteSupport
                             providerName,
                             providerDescription,
                             "System.Data.SQLite",
-                            providerNameString});
+                            providerTypeName});
                     }
 
                     PluginContext.Log.Info(
