@@ -60,7 +60,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions {
                 return null;
             }
 
-            var cashierUpdated = PluginContext.Operations.TryGetUserById(cashier.Id);
+            PluginContext.Operations.TryGetUserById(cashier.Id);
 
             return cashier;
         }

@@ -99,7 +99,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
             {
                 return null;
             }
-            var fiscalusr = PluginContext.Operations.TryGetUserById(user.Id);
+            PluginContext.Operations.TryGetUserById(user.Id);
 
             return user;
         }
