@@ -21,7 +21,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
             int cashierLength = 64
             )
         {
-            string cashierLogin = "";
+            string fullCashierName = "";
             try
             {
                 UserFullName cashierFullName = PluginContext.Operations.GetUserFullName(cashier);
@@ -41,7 +41,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
                     // 4: 6+4+1=11 ≤ 20, giving an 11-char result.
                     if (lastName.Length + firstName.Length + 1 <= cashierLength)
                     {
-                        cashierLogin = lastName + " " + firstName;
+                        fullCashierName = lastName + " " + firstName;
                     }
                     else if (lastName.Length + firstName.Length + 1 > cashierLength)
                     {
@@ -50,34 +50,34 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin.Extensions
                         // 7+1+1=9 chars.
                         if (lastName.Length == (cashierLength - 3))
                         {
-                            cashierLogin = lastName + " " + firstName.Substring(0, 1);
+                            fullCashierName = lastName + " " + firstName.Substring(0, 1);
                         }
                         else if ((lastName.Length > (cashierLength - 3)) && (lastName.Length < cashierLength))
                         {
-                            cashierLogin = lastName;
+                            fullCashierName = lastName;
                         }
                         else
                         {
                             // Otherwise the result is the first cashierLength-1 characters of the
                             // "last first" form, for example 9 chars when cashierLength is 10.
-                            cashierLogin = (lastName + " " + firstName).Substring(0, cashierLength - 1);
+                            fullCashierName = (lastName + " " + firstName).Substring(0, cashierLength - 1);
                         }
                     }
                 }
                 else
                 {
-                    cashierLogin = cashier.Name;
+                    fullCashierName = cashier.Name;
                 }
             }
             catch (Exception error)
             {
                 LogException(error);
-                PluginContext.Log.Error("Error get full cashier name: " + cashierLogin);
-                cashierLogin = cashier.Name;
-                PluginContext.Log.Info("Using Cashier Login: " + cashierLogin);
+                PluginContext.Log.Error("Error get full cashier name: " + fullCashierName);
+                fullCashierName = cashier.Name;
+                PluginContext.Log.Info("Using Cashier Login: " + fullCashierName);
             }
 
-            return cashierLogin;
+            return fullCashierName;
         }
 
         private static void LogException(Exception ex, [CallerMemberName] string methodName = null)
