@@ -449,7 +449,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     if (chequeTask.DocumentType.HasValue)
                     {
-                        p1054_Type = GetP1054((int?)chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy);
+                        p1054_Type = GetP1054(chequeTask.DocumentType, chequeTask.IsRefund, chequeTask.IsBuy);
                         LogInfo($"DoCheque: DocumentType in ChequeTask is set to {chequeTask.DocumentType}, use it for p1054");
                     }
                     else
@@ -460,37 +460,37 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     // Подготавливаем запрос на регистрацию чека в ККТ, чек укомплектован в операционном дне.
                     uint p1055_TaxationType = 0;
                     var taxItemIds = new List<uint>();
-                    var unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 0);
+                    var unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 0);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(0);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 1);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 1);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(1);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 2);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 2);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(2);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 3);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 3);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(3);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 4);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 4);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(4);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 5);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 5);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(5);
@@ -516,7 +516,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             LogInfo("DoCheque: некорректная настройка СНО, проверьте настройки");
                             throw new DeviceException("Не настроена СНО, проверьте настройки.");
                         }
-                        p1055_TaxationType = uint.Parse(taxItemIds.FirstOrDefault().ToString());
+                        p1055_TaxationType = taxItemIds.FirstOrDefault();
                         LogInfo($"DoCheque: СНО в настройках не Задана, используем СНО из ККТ: {p1055_TaxationType}");
                     }
 
@@ -2338,7 +2338,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     if (task.DocumentType.HasValue)
                     {
-                        p1054_Type = GetP1054((int?)task.DocumentType, task.IsRefund, task.IsBuy);
+                        p1054_Type = GetP1054(task.DocumentType, task.IsRefund, task.IsBuy);
                         LogInfo($"DoFfd11Correction: DocumentType in ChequeTask is set to {task.DocumentType}, use it for p1054");
                     }
                     else
@@ -2350,37 +2350,37 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     // Подготавливаем запрос на регистрацию чека в ККТ, чек укомплектован в операционном дне.
                     uint p1055_TaxationType = 0;
                     var taxItemIds = new List<uint>();
-                    var unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 0);
+                    var unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 0);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(0);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 1);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 1);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(1);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 2);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 2);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(2);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 3);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 3);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(3);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 4);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 4);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(4);
                     }
 
-                    unpackedTaxItems = Utils.GetBit((uint)currentRegisterData.P1062, 5);
+                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 5);
                     if (unpackedTaxItems)
                     {
                         taxItemIds.Add(5);
@@ -2406,7 +2406,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             LogInfo("DoFfd11Correction: некорректная настройка СНО, проверьте настройки");
                             throw new DeviceException("Не настроена СНО, проверьте настройки.");
                         }
-                        p1055_TaxationType = uint.Parse(taxItemIds.FirstOrDefault().ToString());
+                        p1055_TaxationType = taxItemIds.FirstOrDefault();
                         LogInfo($"DoFfd11Correction: СНО в настройках не задана, используем СНО из ККТ: {p1055_TaxationType}");
                     }
 
@@ -2687,8 +2687,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         p1081 = task.CardPayments.Sum(p => p.Sum);
                     }
 
-                    var cmd = new ECorBCommand((decimal)ToPennies(task.CashPayment),
-                                                (decimal)ToPennies(p1081))
+                    var cmd = new ECorBCommand(ToPennies(task.CashPayment),
+                                                ToPennies(p1081))
                     {
                         P1215 = ToPennies(task.PrepaymentSum),
                         P1216 = ToPennies(task.CreditSum),
