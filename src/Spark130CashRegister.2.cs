@@ -176,8 +176,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         if ((int)timeDifference.TotalMinutes > 5)
                         {
                             string systemDateTimeString = systemDateTime.ToString("yyyy-MM-ddTHH:mm:ss");
-                            ISparkService sparkService = _spark;
-                            sparkService.SetDt(systemDateTimeString);
+                            _spark.SetDt(systemDateTimeString);
                         }
                     }
                 }
