@@ -595,27 +595,27 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         // Регистрация товарных позиций
                         foreach (var sale in chequeTask.Sales)
                         {
-                            decimal CalcPrice1 = decimal.Round(sale.Price ?? 0, 2, MidpointRounding.AwayFromZero);
+                            decimal salePrice = decimal.Round(sale.Price ?? 0, 2, MidpointRounding.AwayFromZero);
                             decimal Quantity = decimal.Round(sale.Amount ?? 0, 3, MidpointRounding.AwayFromZero);
-                            decimal CalcSum1 = Math.Round(CalcPrice1 * Quantity, 2, MidpointRounding.AwayFromZero);
+                            decimal saleTotal = Math.Round(salePrice * Quantity, 2, MidpointRounding.AwayFromZero);
 
-                            if (CalcSum1 != sale.Sum)
+                            if (saleTotal != sale.Sum)
                             {
                                 LogInfo($"DoCheque AddItem Calculate Real Price");
-                                decimal CalcPrice2 = decimal.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
-                                decimal CalcSum2 = Math.Round(CalcPrice2 * Quantity, 2, MidpointRounding.AwayFromZero);
-                                if (CalcSum2 == sale.Sum)
+                                decimal salePriceNote = decimal.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
+                                decimal saleTotalNote = Math.Round(salePriceNote * Quantity, 2, MidpointRounding.AwayFromZero);
+                                if (saleTotalNote == sale.Sum)
                                 {
-                                    CalcPrice1 = CalcPrice2;
+                                    salePrice = salePriceNote;
                                 }
                                 else
                                 {
                                     Quantity = 1;
-                                    CalcPrice1 = decimal.Round(sale.Sum ?? 0, 2, MidpointRounding.AwayFromZero);
+                                    salePrice = decimal.Round(sale.Sum ?? 0, 2, MidpointRounding.AwayFromZero);
                                 }
-                                LogInfo($"DoCheque AddItem Calculated Price:{CalcPrice2}, Quantity:{Quantity}");
+                                LogInfo($"DoCheque AddItem Calculated Price:{salePriceNote}, Quantity:{Quantity}");
                             }
-                            uint price = ToPennies(CalcPrice1);
+                            uint price = ToPennies(salePrice);
                             uint totalPrice = ToPennies(sale.Sum.Value);
                             LogInfo($"Sale [{sale.Name}]: p1079 = {price}, p1043 = {totalPrice}, "
                             + "GtinCode = " + sale.GtinCode + ", CommodityCode = " + sale.CommodityCode);
@@ -2417,31 +2417,31 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     if (task.CorrectionReason == CorrectionReason.SelfChanging)
                     {
-                        SCorBCommand corBCommand1 = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(task.DocumentNumber, StartDate.ToString("yyyy-MM-dd")), 1);
+                        SCorBCommand command = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(task.DocumentNumber, StartDate.ToString("yyyy-MM-dd")), 1);
                         if (string.IsNullOrEmpty(currentRegisterData.P1009))
                         {
-                            corBCommand1.P1009 = sparkSettings.CorrectionAddress.Value;
+                            command.P1009 = sparkSettings.CorrectionAddress.Value;
                         }
 
                         if (string.IsNullOrEmpty(currentRegisterData.P1187))
                         {
-                            corBCommand1.P1187 = sparkSettings.CorrectionPlace.Value;
+                            command.P1187 = sparkSettings.CorrectionPlace.Value;
                         }
-                        _spark.SCorB(corBCommand1);
+                        _spark.SCorB(command);
                     }
                     else
                     {
-                        SCorBCommand corBCommand1 = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(null, StartDate.ToString("yyyy-MM-dd")), 1);
+                        SCorBCommand command = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(null, StartDate.ToString("yyyy-MM-dd")), 1);
                         if (string.IsNullOrEmpty(currentRegisterData.P1009))
                         {
-                            corBCommand1.P1009 = sparkSettings.CorrectionAddress.Value;
+                            command.P1009 = sparkSettings.CorrectionAddress.Value;
                         }
 
                         if (string.IsNullOrEmpty(currentRegisterData.P1187))
                         {
-                            corBCommand1.P1187 = sparkSettings.CorrectionPlace.Value;
+                            command.P1187 = sparkSettings.CorrectionPlace.Value;
                         }
-                        _spark.SCorB(corBCommand1);
+                        _spark.SCorB(command);
                     }
 
                     LogInfo($"Correction FFD 1.1/1.2: {task}, Add items:");
@@ -2450,27 +2450,27 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         LogInfo("Correction FFD 1.1/1.2: Item: " + sale.Name);
                         GetMarkingDataExtension.MKData markingData = new GetMarkingDataExtension.MKData();
 
-                        decimal CalcPrice1 = decimal.Round(sale.Price ?? 0, 2, MidpointRounding.AwayFromZero);
+                        decimal salePrice = decimal.Round(sale.Price ?? 0, 2, MidpointRounding.AwayFromZero);
                         decimal Quantity = decimal.Round(sale.Amount ?? 0, 3, MidpointRounding.AwayFromZero);
-                        decimal CalcSum1 = Math.Round(CalcPrice1 * Quantity, 2, MidpointRounding.AwayFromZero);
+                        decimal saleTotal = Math.Round(salePrice * Quantity, 2, MidpointRounding.AwayFromZero);
 
-                        if (CalcSum1 != sale.Sum)
+                        if (saleTotal != sale.Sum)
                         {
                             LogInfo($"DoFfd11Correction AddItem Calculate Real Price");
-                            decimal CalcPrice2 = decimal.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
-                            decimal CalcSum2 = Math.Round(CalcPrice2 * Quantity, 2, MidpointRounding.AwayFromZero);
-                            if (CalcSum2 == sale.Sum)
+                            decimal salePriceNote = decimal.Round((sale.Sum ?? 0) / (sale.Amount ?? 0), 2, MidpointRounding.AwayFromZero);
+                            decimal saleTotalNote = Math.Round(salePriceNote * Quantity, 2, MidpointRounding.AwayFromZero);
+                            if (saleTotalNote == sale.Sum)
                             {
-                                CalcPrice1 = CalcPrice2;
+                                salePrice = salePriceNote;
                             }
                             else
                             {
                                 Quantity = 1;
-                                CalcPrice1 = decimal.Round(sale.Sum ?? 0, 2, MidpointRounding.AwayFromZero);
+                                salePrice = decimal.Round(sale.Sum ?? 0, 2, MidpointRounding.AwayFromZero);
                             }
-                            LogInfo($"DoFfd11Correction AddItem Calculated Price:{CalcPrice2}, Quantity:{Quantity}");
+                            LogInfo($"DoFfd11Correction AddItem Calculated Price:{salePriceNote}, Quantity:{Quantity}");
                         }
-                        uint price = ToPennies(CalcPrice1);
+                        uint price = ToPennies(salePrice);
                         uint totalPrice = ToPennies(sale.Sum.Value);
                         LogInfo($"Sale [{sale.Name}]: p1079 = {price}, p1043 = {totalPrice}, "
                         + "GtinCode = " + sale.GtinCode + ", CommodityCode = " + sale.CommodityCode);
