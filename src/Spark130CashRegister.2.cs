@@ -345,8 +345,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 _spark.GetFNSt();
 
                 decimal p1036 = 0;              // дополнительный реквизит
-                decimal p1037 = 0;              // дополнительный реквизит
-                string p1048 = null;
+                decimal increaseSum = 0;
+                string documentSign = null;
 
                 LogInfo($"DoCheque ChequeTask: {chequeTask}");
 
@@ -646,7 +646,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 p2108 = sale.Ffd12.Unit; // FFD 1.2 Unit Of Measurement Id
                             }
                             #endregion 2108 = Мера количества предмета расчета
-                            uint p2112 = 0;
+                            uint p2102 = 0;
                             string p1023_String = sale.Amount.ToString();   // Количество (с точностью до 3 знаков) от 0.001 до 99999.999
 
                             GetMarkingDataExtension.MKData markingData = new GetMarkingDataExtension.MKData();
@@ -676,7 +676,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                             setMeasure = 2;
                                         }
 
-                                        AddItemMarkCommand markCommand = new AddItemMarkCommand(p2000, setMeasure, p2112, p1023_String, p2108)
+                                        AddItemMarkCommand markCommand = new AddItemMarkCommand(p2000, setMeasure, p2102, p1023_String, p2108)
                                         {
                                             P2000 = p2000,
                                             P2003 = setMeasure,
@@ -820,7 +820,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             }
                             else
                             {
-                                p1037 = p1037 + (sale.IncreaseSum ?? 0);
+                                increaseSum = increaseSum + (sale.IncreaseSum ?? 0);
                             }
                         }
 
@@ -839,22 +839,22 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                         if (useP1084)
                         {
-                            string p2109 = "";
-                            string p2110 = "";
+                            string positions = "";
+                            string codes = "";
                             // создаем заказ на товары
                             for (int i = 1; i <= chequeTask.Sales.Count; i++)
                             {
-                                p2109 += "/" + i;
+                                positions += "/" + i;
                             }
-                            string strP2109 = "#" + chequeTask.OrderNumber + "@" + p2109.Remove(0, 1);
+                            string strP2109 = "#" + chequeTask.OrderNumber + "@" + positions.Remove(0, 1);
 
                             foreach (ChequeSale sale in chequeTask.Sales)
                             {
-                                p2110 += "/" + sale.Code;
+                                codes += "/" + sale.Code;
                             }
                             string departmentCode = PluginContext.Operations.GetHostRestaurant().DepartmentCode;
                             ICashRegisterInfo currentCashRegisterInfoObject = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault()?.CashRegister;
-                            string strP2110 = "#" + departmentCode + currentCashRegisterInfoObject.Number + "@" + p2110.Remove(0, 1);
+                            string strP2110 = "#" + departmentCode + currentCashRegisterInfoObject.Number + "@" + codes.Remove(0, 1);
 
                             AddDRCommand addP1084 = new AddDRCommand();
                             addP1084.SetP1084(
@@ -875,16 +875,16 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         p1081 = chequeTask.CardPayments.Sum(p => p.Sum);
                     }
 
-                    uint p1055 = printQuantity ? (uint)1 : 0;
-                    decimal p1042 = 0;
+                    uint p1023 = printQuantity ? (uint)1 : 0;
+                    decimal discAndIncr = 0;
                     if (chequeTask.RoundSum != null && chequeTask.RoundSum != decimal.Zero)
                     {
-                        p1042 = ToPennies(chequeTask.RoundSum.Value);
+                        discAndIncr = ToPennies(chequeTask.RoundSum.Value);
                     }
 
                     EChCommand cmd = new EChCommand(
-                        checkOptions: p1055,
-                        roundSum: p1042,
+                        checkOptions: p1023,
+                        roundSum: discAndIncr,
                         p1031: ToPennies(p1031),
                         p1081: ToPennies(p1081),
                         p1018: ""
@@ -900,9 +900,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         _spark.AddTXT($"Скидка {p1036}", "000000");
                     }
 
-                    if (printincrease == "Total" && p1037 != 0)
+                    if (printincrease == "Total" && increaseSum != 0)
                     {
-                        _spark.AddTXT($"Надбавка {p1037}", "000000");
+                        _spark.AddTXT($"Надбавка {increaseSum}", "000000");
                     }
 
                     _spark.ECh(cmd);
@@ -933,11 +933,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     // Закрытие чека и получение номера документа и фискального признака документа
                     p1036 = cch.Fd; // Порядковый номер фискального документа
-                    p1048 = cch.Fp.ToString(); // Фискальный признак документа
+                    documentSign = cch.Fp.ToString(); // Фискальный признак документа
                     string fiscalDT = cch.DateFd.ToString() + "T" + (cch.TimeFd.Substring(0, cch.TimeFd.Length - 3));
                     string FN = stat.P1041;
-                    LogInfo($"DoCheque End Of Cheque (CCh), FN: {FN}, FD: {p1036}, FPD: {p1048}, fiscalDT: {fiscalDT}");
-                    FiscalData fiscalData = new FiscalData() { FN = FN, FD = p1036.ToString(), FPD = p1048, FiscalDateTime = fiscalDT };
+                    LogInfo($"DoCheque End Of Cheque (CCh), FN: {FN}, FD: {p1036}, FPD: {documentSign}, fiscalDT: {fiscalDT}");
+                    FiscalData fiscalData = new FiscalData() { FN = FN, FD = p1036.ToString(), FPD = documentSign, FiscalDateTime = fiscalDT };
                     try
                     {
                         operationService.AddOrderExternalData("FiscalData",
@@ -978,7 +978,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 }
                                 else
                                 {
-                                    p1048 = _spark.FCh().Fp.ToString(); // Фискальный признак документа
+                                    documentSign = _spark.FCh().Fp.ToString(); // Фискальный признак документа
                                     tryPrintAgain = false;
                                     LogInfo($"DoCheque Close Check (FCh). PrintError {printError}, tryPrintAgain: {tryPrintAgain}");
                                 }
@@ -986,7 +986,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             else
                             {
                                 LogInfo($"DoCheque IsOfdElectronicChequeOnly: {chequeTask.IsOfdElectronicChequeOnly}");
-                                p1048 = _spark.FCh().Fp.ToString(); // Фискальный признак документа
+                                documentSign = _spark.FCh().Fp.ToString(); // Фискальный признак документа
                                 tryPrintAgain = false;
                             }
                             attempt = attempt + 1;
@@ -1015,7 +1015,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             string errorMessage = $"{ex.Message}\n\nФиск. документ №{p1036} оформлен и сохранен в ФН.\nУстраните проблему и снова распечатайте чек.";
                             var currentRegisterResult = GetCashRegisterData();
 
-                            currentRegisterResult.DocumentSign = p1048;
+                            currentRegisterResult.DocumentSign = documentSign;
                             currentRegisterResult.Success = false;
                             currentRegisterResult.Message = errorMessage;
 
@@ -2516,7 +2516,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             }
                         }
                         #endregion 2108 = Мера количества предмета расчета
-                        uint p2112 = 0;
+                        uint p2102 = 0;
                         string p1023_String = sale.Amount.ToString().Replace('.', ','); // Количество от 0.001 до 99999.999
 
                         if (product != null && !string.IsNullOrEmpty(sale.Ffd12?.MarkingCode))
@@ -2544,7 +2544,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             {
                                 setMeasure = 2;
                             }
-                            AddItemMarkCommand markCommand = new AddItemMarkCommand(p2000, setMeasure, p2112, p1023_String, p2108)
+                            AddItemMarkCommand markCommand = new AddItemMarkCommand(p2000, setMeasure, p2102, p1023_String, p2108)
                             {
                                 P2000 = p2000,
                                 P2003 = setMeasure,
@@ -2699,14 +2699,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     var stat = _spark.GetFNSt();
 
                     // Закрытие чека и получение номера документа и фискального признака документа
-                    uint p1036 = result.Fd; // Порядковый номер фискального документа
-                    string p1048 = result.Fp.ToString(); // Фискальный признак документа
+                    uint documentNumber = result.Fd; // Порядковый номер фискального документа
+                    string documentSign = result.Fp.ToString(); // Фискальный признак документа
                     string FDT = result.DateFd.ToString() + "T" + (result.TimeFd.Substring(0, result.TimeFd.Length - 3));
                     string p1041 = stat.P1041;
-                    LogInfo($"DoFfd11Correction End Of Cheque (ECorB), FN: {p1041}, FD: {p1036}, FPD: {p1048}, fiscalDT: {FDT}");
+                    LogInfo($"DoFfd11Correction End Of Cheque (ECorB), FN: {p1041}, FD: {documentNumber}, FPD: {documentSign}, fiscalDT: {FDT}");
 
                     var chequeTaskResult = GetCashRegisterData();
-                    chequeTaskResult.DocumentSign = p1048;
+                    chequeTaskResult.DocumentSign = documentSign;
 
                     return chequeTaskResult;
                 }
