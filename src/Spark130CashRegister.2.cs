@@ -186,8 +186,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 {
                     try
                     {
-                        GetVerKKTResult VerGetDtSparkResult = _spark.GetVerKKT();
-                        LogInfo("Device Name: " + VerGetDtSparkResult.Name + ", Device ID: " + VerGetDtSparkResult.Id + ", " + string.Format("Printer Model: {0}, ", VerGetDtSparkResult.Model) + "FW Ver: " + VerGetDtSparkResult.Ver);
+                        GetVerKKTResult type = _spark.GetVerKKT();
+                        LogInfo("Device Name: " + type.Name + ", Device ID: " + type.Id + ", " + string.Format("Printer Model: {0}, ", type.Model) + "FW Ver: " + type.Ver);
                         LogInfo("Device Settings :: "
                                 + string.Format("SparkServiceId: '{0}', ", sparkSettings.SparkServiceId.Value)
                                 + string.Format("SparkServicePort: '{0}', ", sparkSettings.SparkServicePort.Value)
@@ -458,47 +458,47 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
                     // Подготавливаем запрос на регистрацию чека в ККТ, чек укомплектован в операционном дне.
                     uint p1055_TaxationType = 0;
-                    var taxItemIds = new List<uint>();
+                    var availableTaxationSystems = new List<uint>();
                     var unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 0);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(0);
+                        availableTaxationSystems.Add(0);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 1);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(1);
+                        availableTaxationSystems.Add(1);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 2);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(2);
+                        availableTaxationSystems.Add(2);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 3);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(3);
+                        availableTaxationSystems.Add(3);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 4);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(4);
+                        availableTaxationSystems.Add(4);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 5);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(5);
+                        availableTaxationSystems.Add(5);
                     }
                     // Определяем и проверяем СНО
                     if (chequeTask.TaxationSystem != null)
                     {
                         p1055_TaxationType = (uint)chequeTask.TaxationSystem;
-                        if (!taxItemIds.Contains(p1055_TaxationType))
+                        if (!availableTaxationSystems.Contains(p1055_TaxationType))
                         {
                             LogInfo($"DoCheque: СНО {p1055_TaxationType} не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки");
                             throw new DeviceException("Выбранная СНО не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки");
@@ -510,12 +510,12 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
                     else
                     {
-                        if (taxItemIds.Count > 1 || taxItemIds is null)
+                        if (availableTaxationSystems.Count > 1 || availableTaxationSystems is null)
                         {
                             LogInfo("DoCheque: некорректная настройка СНО, проверьте настройки");
                             throw new DeviceException("Не настроена СНО, проверьте настройки.");
                         }
-                        p1055_TaxationType = taxItemIds.FirstOrDefault();
+                        p1055_TaxationType = availableTaxationSystems.FirstOrDefault();
                         LogInfo($"DoCheque: СНО в настройках не Задана, используем СНО из ККТ: {p1055_TaxationType}");
                     }
 
@@ -1105,7 +1105,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 bool coverOpenErrorReceived = printerParams.Kktrc == 501; // Device Cover Open :: Открыта крышка фискальника
                 bool noPaperErrorReceived = printerParams.Kktrc == 500; // Device cant work without paper :: Нет бумаги
 
-                string errorMessage = null;
+                string shiftSaleCountForReport = null;
 
                 var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault();
                 var currentCashRegisterInfoObject = pointOfSale?.CashRegister;
@@ -1125,7 +1125,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     PluginContext.Operations.AddErrorMessage($"На Кассе N: '{currentCashRegisterInfoObject.Number}' открыта крышка", DeviceName, TimeSpan.FromSeconds(30));
                 }
 
-                string fiscalSignOfDocument = currentFnStatus.P1041.ToString();
+                string fiscalStorageNumber = currentFnStatus.P1041.ToString();
 
                 #region payinCashSum
                 Orders cash = PluginHelpers.SparkContext.FindCash(shiftNumber);
@@ -1137,13 +1137,13 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 {
                     devicePayInCashSum = (PayIn - PayOut);
                 }
-                decimal? cashSum1036 = statusRequestResponse.Refund?.Total?.P1136 ?? 0;
-                decimal? p1137 = FromPennies(statusRequestResponse.Income?.Total?.P1136) + devicePayInCashSum;
-                decimal? ItogSum = FromPennies(cashSum1036);
-                decimal? sdachaSum = p1137 - ItogSum;
+                decimal? otherRefund = statusRequestResponse.Refund?.Total?.P1136 ?? 0;
+                decimal? checkOrderDeposited = FromPennies(statusRequestResponse.Income?.Total?.P1136) + devicePayInCashSum;
+                decimal? ItogSum = FromPennies(otherRefund);
+                decimal? sdachaSum = checkOrderDeposited - ItogSum;
                 #endregion payinCashSum
 
-                return new CashRegisterResult(sdachaSum, cashSum, shiftNumber, deviceSerialNumber, docnumber, receiptNumber, null, datetime, errorMessage, fiscalSignOfDocument, paperNearTheEndError);
+                return new CashRegisterResult(sdachaSum, cashSum, shiftNumber, deviceSerialNumber, docnumber, receiptNumber, null, datetime, shiftSaleCountForReport, fiscalStorageNumber, paperNearTheEndError);
             }
             catch (Exception ex)
             {
@@ -1170,7 +1170,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     + "], printEklzReport: [" + printEklzReport
                     + "]");
 
-                var regParamsResult = _spark.GetShStat(1u, 0u);
+                var state = _spark.GetShStat(1u, 0u);
 
                 try
                 {
@@ -1209,7 +1209,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 }
                 LogInfo("DoZReport Ok");
                 // Очищаем старые данные
-                PluginHelpers.SparkContext.UpdateShiftClose((int)regParamsResult.Shift);
+                PluginHelpers.SparkContext.UpdateShiftClose((int)state.Shift);
                 PluginHelpers.SparkContext.CleanupOldData(5);
             });
 
@@ -1238,7 +1238,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     {
                         return result;
                     }
-                    string resultDictionary = string.Empty;
+                    string answer = string.Empty;
 
                     foreach (var statusField in task.StatusFields)
                     {
@@ -1248,7 +1248,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             if (statusField == CashRegisterStatusField.ErrorCode)
                             {
                                 result.ErrorCode = _spark.LastKktrc;
-                                resultDictionary = resultDictionary + $"ErrorCode:[{result.ErrorCode}] :: ";
+                                answer = answer + $"ErrorCode:[{result.ErrorCode}] :: ";
                             }
 
                         }
@@ -1261,7 +1261,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             if (statusField == CashRegisterStatusField.FnResponseCode)
                             {
                                 result.FnResponseCode = _spark.LastRc;
-                                resultDictionary = resultDictionary + $"FnResponseCode:[{result.FnResponseCode}] :: ";
+                                answer = answer + $"FnResponseCode:[{result.FnResponseCode}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1273,7 +1273,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             if (statusField == CashRegisterStatusField.SerialNumber)
                             {
                                 result.SerialNumber = currentRegisterData.P1013;
-                                resultDictionary = resultDictionary + $"SerialNumber:[{result.SerialNumber}] :: ";
+                                answer = answer + $"SerialNumber:[{result.SerialNumber}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1287,7 +1287,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 DateTime sparkDateTime;
                                 DateTime.TryParse(_spark.GetDt().Dt, out sparkDateTime);
                                 result.RegisterDateTime = sparkDateTime;
-                                resultDictionary = resultDictionary + $"RegisterDateTime:[{result.RegisterDateTime}] :: ";
+                                answer = answer + $"RegisterDateTime:[{result.RegisterDateTime}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1311,8 +1311,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                                      // 9 - На кассе открыта смена и true (смена превысила 24 часа)
                                                      // = SessionStatus.OpenBeyond24Hours;
                                 result.SessionNumber = (int)shiftStatusResult.Shift; // Номер смены
-                                resultDictionary = resultDictionary + $"SessionStatus:[{result.SessionStatus}] :: ";
-                                resultDictionary = resultDictionary + $"SessionNumber:[{result.SessionNumber}] :: ";
+                                answer = answer + $"SessionStatus:[{result.SessionStatus}] :: ";
+                                answer = answer + $"SessionNumber:[{result.SessionNumber}] :: ";
 
                                 #region Shift Counters
                                 if (shiftStatusResult.Income != null && shiftStatusResult.Income.Count > 0)
@@ -1338,10 +1338,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     result.SalesSum = 0.0;
                                 }
 
-                                resultDictionary = resultDictionary + $"CashPaymentSum:[{result.CashPaymentSum}] :: ";
-                                resultDictionary = resultDictionary + $"NonCashPaymentsSum:[{result.NonCashPaymentsSum}] :: ";
-                                resultDictionary = resultDictionary + $"SalesCount:[{result.SalesCount}] :: ";
-                                resultDictionary = resultDictionary + $"SalesSum:[{result.SalesSum}] :: ";
+                                answer = answer + $"CashPaymentSum:[{result.CashPaymentSum}] :: ";
+                                answer = answer + $"NonCashPaymentsSum:[{result.NonCashPaymentsSum}] :: ";
+                                answer = answer + $"SalesCount:[{result.SalesCount}] :: ";
+                                answer = answer + $"SalesSum:[{result.SalesSum}] :: ";
 
                                 if (shiftStatusResult.Refund != null && shiftStatusResult.Refund.Count > 0)
                                 {
@@ -1354,8 +1354,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     result.RefundsSum = 0.0;
                                 }
 
-                                resultDictionary = resultDictionary + $"RefundsCount:[{result.RefundsCount}] :: ";
-                                resultDictionary = resultDictionary + $"RefundsSum:[{result.RefundsSum}] :: ";
+                                answer = answer + $"RefundsCount:[{result.RefundsCount}] :: ";
+                                answer = answer + $"RefundsSum:[{result.RefundsSum}] :: ";
                                 #endregion Shift Counters
                             }
                         }
@@ -1380,11 +1380,11 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                                 result.OfdTaxpayerIdNumber = currentRegisterData.P1018;
 
-                                resultDictionary = resultDictionary + $"OfdOrgName:[{result.OfdOrgName}] :: ";
-                                resultDictionary = resultDictionary + $"OfdSalesAddress:[{result.OfdSalesAddress}] :: ";
-                                resultDictionary = resultDictionary + $"RegistrationNumber:[{result.RegistrationNumber}] :: ";
-                                resultDictionary = resultDictionary + $"SerialNumber:[{result.SerialNumber}] :: ";
-                                resultDictionary = resultDictionary + $"OfdTaxpayerIdNumber:[{result.OfdTaxpayerIdNumber}] :: ";
+                                answer = answer + $"OfdOrgName:[{result.OfdOrgName}] :: ";
+                                answer = answer + $"OfdSalesAddress:[{result.OfdSalesAddress}] :: ";
+                                answer = answer + $"RegistrationNumber:[{result.RegistrationNumber}] :: ";
+                                answer = answer + $"SerialNumber:[{result.SerialNumber}] :: ";
+                                answer = answer + $"OfdTaxpayerIdNumber:[{result.OfdTaxpayerIdNumber}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1400,8 +1400,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 result.OfdBufferedDocuments = (int)currentOFD.Count;
                                 result.IsOfdConnected = currentOFD.OFDSt != 0 ? true : false;
 
-                                resultDictionary = resultDictionary + $"OfdBufferedDocuments:[{result.OfdBufferedDocuments}] :: ";
-                                resultDictionary = resultDictionary + $"IsOfdConnected:[{result.IsOfdConnected}] :: ";
+                                answer = answer + $"OfdBufferedDocuments:[{result.OfdBufferedDocuments}] :: ";
+                                answer = answer + $"IsOfdConnected:[{result.IsOfdConnected}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1424,7 +1424,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     LogInfo("CashRegisterStatusField.FiscalStorage: [" + ex.Message + "]");
                                 }
 
-                                resultDictionary = resultDictionary + $"FiscalStorage:[{result.FiscalStorage}] :: ";
+                                answer = answer + $"FiscalStorage:[{result.FiscalStorage}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1435,9 +1435,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         {
                             if (statusField == CashRegisterStatusField.OfdDocumentNumber)
                             {
-                                GetFNStResult currentOFD = _spark.GetFNSt();
-                                result.OfdDocumentNumber = (int)currentOFD.Fdn;
-                                resultDictionary = resultDictionary + $"OfdDocumentNumber:[{result.OfdDocumentNumber}] :: ";
+                                GetFNStResult fnst = _spark.GetFNSt();
+                                result.OfdDocumentNumber = (int)fnst.Fdn;
+                                answer = answer + $"OfdDocumentNumber:[{result.OfdDocumentNumber}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1449,7 +1449,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         {
                             if (statusField == CashRegisterStatusField.SalesSumTotal)
                             {
-                                GetFNStatResult shiftStatusResult = _spark.GetFNStat(2u);
+                                GetFNStatResult fnstat = _spark.GetFNStat(2u);
                                 GetShStatResult currentStatusRequestResponse = _spark.GetShStat(1u, 0u);
                                 double? income;
                                 if (currentStatusRequestResponse.Income.Count == 0)
@@ -1457,12 +1457,12 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 else
                                     income = (double?)FromPennies(currentStatusRequestResponse.Income.Total.Gt);
 
-                                if (shiftStatusResult.Income.Total != null)
-                                    result.SalesSumTotal = (double?)FromPennies(shiftStatusResult.Income.Total.Gt) + income;
+                                if (fnstat.Income.Total != null)
+                                    result.SalesSumTotal = (double?)FromPennies(fnstat.Income.Total.Gt) + income;
                                 else
                                     result.SalesSumTotal = income;
 
-                                resultDictionary = resultDictionary + $"SalesSumTotal:[{result.SalesSumTotal}] :: ";
+                                answer = answer + $"SalesSumTotal:[{result.SalesSumTotal}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1476,8 +1476,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             {
                                 result.CancelSum = 0.0;
                                 result.CancelCount = 0;
-                                resultDictionary = resultDictionary + $"CancelSum:[{result.CancelSum}] :: ";
-                                resultDictionary = resultDictionary + $"CancelCount:[{result.CancelCount}] :: ";
+                                answer = answer + $"CancelSum:[{result.CancelSum}] :: ";
+                                answer = answer + $"CancelCount:[{result.CancelCount}] :: ";
                             }
                         }
                         catch (Exception ex)
@@ -1486,7 +1486,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         }
                     }
 
-                    LogInfo(resultDictionary);
+                    LogInfo(answer);
 
                     return result;
                 }
@@ -1718,7 +1718,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         {
             LogInfo("PrintText text: " + text);
 
-            string defaultStyle = "000000"; // Все флаги выключены
+            string style = "000000"; // Все флаги выключены
             // 000001 - резерв
             // 000002 - резерв
             // 000004 - резерв
@@ -1800,7 +1800,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 {
                     IPointOfSale pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale().FirstOrDefault();
                     ICashRegisterInfo currentCashRegisterInfoObject = pointOfSale?.CashRegister;
-                    LogInfo($"Print \"Касса\": [{currentCashRegisterInfoObject.Number}], Style: {defaultStyle}", false);
+                    LogInfo($"Print \"Касса\": [{currentCashRegisterInfoObject.Number}], Style: {style}", false);
                     nonFiscalDocumentOpen();
                     _spark.AddTXT("Касса: " + currentCashRegisterInfoObject.Number, "000000");
                 }
@@ -1826,10 +1826,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                         Match match = Regex.Match(line, regularExp);
                         if (match.Success)
                         {
-                            defaultStyle = "000200"; // Font2 Width = 18 (42/18/14/9/7/6/5/4)
-                            LogInfo("Print f0 line: [" + match.Groups["Line"].Value + "], Style: " + defaultStyle, false);
+                            style = "000200"; // Font2 Width = 18 (42/18/14/9/7/6/5/4)
+                            LogInfo("Print f0 line: [" + match.Groups["Line"].Value + "], Style: " + style, false);
                             nonFiscalDocumentOpen();
-                            _spark.AddTXT(match.Groups["Line"].Value, defaultStyle);
+                            _spark.AddTXT(match.Groups["Line"].Value, style);
                             continue;
                         }
 
@@ -1847,10 +1847,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             }
                             else
                             {
-                                defaultStyle = "000100"; // Font2 Width = 28 (42/28/21/13/10/8/7/6)
-                                LogInfo("Print f1 line: [" + match.Groups["Line"].Value + "], Style: " + defaultStyle, false);
+                                style = "000100"; // Font2 Width = 28 (42/28/21/13/10/8/7/6)
+                                LogInfo("Print f1 line: [" + match.Groups["Line"].Value + "], Style: " + style, false);
                                 nonFiscalDocumentOpen();
-                                _spark.AddTXT(match.Groups["Line"].Value, defaultStyle);
+                                _spark.AddTXT(match.Groups["Line"].Value, style);
                             }
                             continue;
                         }
@@ -1868,42 +1868,42 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 switch (font2Size)
                                 {
                                     case 1:
-                                        defaultStyle = "011000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "011000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 2:
-                                        defaultStyle = "022000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "022000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 3:
-                                        defaultStyle = "033000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "033000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 4:
-                                        defaultStyle = "044000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "044000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 5:
-                                        defaultStyle = "055000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "055000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 6:
-                                        defaultStyle = "066000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "066000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 7:
-                                        defaultStyle = "077000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "077000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     case 8:
-                                        defaultStyle = "088000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "088000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                     default:
-                                        defaultStyle = "044000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                        style = "044000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                                         break;
                                 }
                             }
                             else
                             {
-                                defaultStyle = "044000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
+                                style = "044000"; // +Двойная высота +Двойная ширина (21/14/10/7/6/5/4/3)
                             }
 
-                            LogInfo("Print f2 line: [" + match.Groups["Line"].Value + "], Style: " + defaultStyle, false);
+                            LogInfo("Print f2 line: [" + match.Groups["Line"].Value + "], Style: " + style, false);
                             nonFiscalDocumentOpen();
-                            _spark.AddTXT(match.Groups["Line"].Value, defaultStyle);
+                            _spark.AddTXT(match.Groups["Line"].Value, style);
                             continue;
                         }
 
@@ -1975,9 +1975,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                             continue;
                         }
 
-                        LogInfo($"Print simple line: [{line}], Style: ${defaultStyle}", false);
+                        LogInfo($"Print simple line: [{line}], Style: ${style}", false);
                         nonFiscalDocumentOpen();
-                        _spark.AddTXT(line, defaultStyle);
+                        _spark.AddTXT(line, style);
                     }
                 }
                 if (lines.Length != 0 && !isFiscal && isLastBlock)
@@ -2010,9 +2010,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
             try
             {
-                GetShStatResult regParamsResult = _spark.GetShStat(1u, 0u);
+                GetShStatResult result = _spark.GetShStat(1u, 0u);
 
-                if (regParamsResult.State == 1 || regParamsResult.State == 9)
+                if (result.State == 1 || result.State == 9)
                 {
                     return GetCashRegisterData();
                 }
@@ -2077,7 +2077,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             }
 
             int shiftNumber = (int)statusRequestResponse.Shift;      // Номер смены (int)
-            bool zReportId = (shiftNumber == 0);   // Z-отчет (bool)
+            bool expired = (shiftNumber == 0);   // Z-отчет (bool)
 
             Orders cash = PluginHelpers.SparkContext.FindCash(shiftNumber);
             decimal PayIn = cash?.PayIn ?? 0;
@@ -2093,10 +2093,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 totalPayInSum = task.Sum + cashSum.Value;
             }
 
-            decimal? p1137 = FromPennies(statusRequestResponse.Income?.Total?.P1136);
-            if (p1137 is null) p1137 = 0;
+            decimal? totalSum = FromPennies(statusRequestResponse.Income?.Total?.P1136);
+            if (totalSum is null) totalSum = 0;
 
-            Orders order = PluginHelpers.SparkContext.InsertOrder(shiftNumber, zReportId, task.Sum, 0, totalPayInSum, p1137);
+            Orders order = PluginHelpers.SparkContext.InsertOrder(shiftNumber, expired, task.Sum, 0, totalPayInSum, totalSum);
 
             LogInfo($"Order added: id={order.Id}, payIn={order.PayIn}");
             LogInfo($"PayIn sum: [{task.Sum}], TotalPayInSum: [{totalPayInSum}]");
@@ -2127,7 +2127,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
             }
 
             int shiftNumber = (int)statusRequestResponse.Shift;      // Номер смены (int)
-            bool zReportId = (shiftNumber == 0);   // Z-отчет (bool)
+            bool expired = (shiftNumber == 0);   // Z-отчет (bool)
 
             Orders cash = PluginHelpers.SparkContext.FindCash(shiftNumber);
             decimal PayIn = cash?.PayIn ?? 0;
@@ -2144,10 +2144,10 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 totalPayInSum = cashSum.Value - task.Sum;
             }
 
-            decimal? p1137 = FromPennies(statusRequestResponse.Income?.Total?.P1136);
-            if (p1137 is null) p1137 = 0;
+            decimal? totalSum = FromPennies(statusRequestResponse.Income?.Total?.P1136);
+            if (totalSum is null) totalSum = 0;
 
-            Orders order = PluginHelpers.SparkContext.InsertOrder(shiftNumber, zReportId, 0, task.Sum, totalPayInSum, p1137);
+            Orders order = PluginHelpers.SparkContext.InsertOrder(shiftNumber, expired, 0, task.Sum, totalPayInSum, totalSum);
             LogInfo($"Order added: id={order.Id}, payIn={order.PayIn}");
 
             LogInfo($"PayIn Out: [{task.Sum}], TotalPayInSum: [{totalPayInSum}]");
@@ -2222,8 +2222,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
         {
             LogInfo("DirectIo Command: " + task.CommandCode);
 
-            Dictionary<string, string> result = new Dictionary<string, string>();
-            var dll = new DirectIoResult();
+            Dictionary<string, string> answer = new Dictionary<string, string>();
+            var result = new DirectIoResult();
             try
             {
                 if (task.CommandCode == "PrintLastFdCommand")
@@ -2234,9 +2234,9 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     LogInfo("DirectIo PrintLastFdCommand Ok");
 
                     XElement document = new XElement("doc", new XElement("center", $"Фискальный документ {fnsInfo.Fdn} напечатан"));
-                    dll.Document = document;
-                    dll.ResultData = result;
-                    return dll;
+                    result.Document = document;
+                    result.ResultData = answer;
+                    return result;
                 }
 
                 if (task.CommandCode == "GetTimeCommand")
@@ -2248,14 +2248,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     XElement document = new XElement("doc",
                         new XElement("center", "ДАТА: ", dtResult.Dt.Replace("T", " ").Replace("Т", " ")));
 
-                    result = new Dictionary<string, string>(){
+                    answer = new Dictionary<string, string>(){
                         { "Дата/Время ККТ", "Дата/Время ККТ " +
                             dtResult.Dt.Replace("T", " ").Replace("Т", " ") }
                     };
 
-                    dll.Document = document;
-                    dll.ResultData = result;
-                    return dll;
+                    result.Document = document;
+                    result.ResultData = answer;
+                    return result;
                 }
                 if (task.CommandCode == "CancelFD")
                 {
@@ -2288,7 +2288,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 throw new DeviceException(ex.Message);
             }
 
-            return dll;
+            return result;
         }
 
 
@@ -2348,47 +2348,47 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
 
                     // Подготавливаем запрос на регистрацию чека в ККТ, чек укомплектован в операционном дне.
                     uint p1055_TaxationType = 0;
-                    var taxItemIds = new List<uint>();
+                    var availableTaxationSystems = new List<uint>();
                     var unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 0);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(0);
+                        availableTaxationSystems.Add(0);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 1);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(1);
+                        availableTaxationSystems.Add(1);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 2);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(2);
+                        availableTaxationSystems.Add(2);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 3);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(3);
+                        availableTaxationSystems.Add(3);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 4);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(4);
+                        availableTaxationSystems.Add(4);
                     }
 
                     unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 5);
                     if (unpackedTaxItems)
                     {
-                        taxItemIds.Add(5);
+                        availableTaxationSystems.Add(5);
                     }
                     // Определяем и проверяем СНО
                     if (task.TaxationSystem != null)
                     {
                         p1055_TaxationType = (uint)task.TaxationSystem;
-                        if (!taxItemIds.Contains(p1055_TaxationType))
+                        if (!availableTaxationSystems.Contains(p1055_TaxationType))
                         {
                             LogInfo($"DoFfd11Correction: СНО {p1055_TaxationType} не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки");
                             throw new DeviceException("Выбранная СНО не зарегистрирована в ККТ, проверьте регистрацию ККТ и настройки");
@@ -2400,24 +2400,24 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
                     else
                     {
-                        if (taxItemIds.Count > 1 || taxItemIds is null)
+                        if (availableTaxationSystems.Count > 1 || availableTaxationSystems is null)
                         {
                             LogInfo("DoFfd11Correction: некорректная настройка СНО, проверьте настройки");
                             throw new DeviceException("Не настроена СНО, проверьте настройки.");
                         }
-                        p1055_TaxationType = taxItemIds.FirstOrDefault();
+                        p1055_TaxationType = availableTaxationSystems.FirstOrDefault();
                         LogInfo($"DoFfd11Correction: СНО в настройках не задана, используем СНО из ККТ: {p1055_TaxationType}");
                     }
 
                     var correctionFFD11 = task.CorrectionReason;  // На основании какого ФД
                     var correctionFFD11Data = (uint)correctionFFD11;
 
-                    var correction = task.DocumentDate;   // Дата документа основания для корректиуремого Task`я
-                    DateTime StartDate = DateTime.Parse(correction);
+                    var documentDate = task.DocumentDate;   // Дата документа основания для корректиуремого Task`я
+                    DateTime doctime = DateTime.Parse(documentDate);
 
                     if (task.CorrectionReason == CorrectionReason.SelfChanging)
                     {
-                        SCorBCommand command = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(task.DocumentNumber, StartDate.ToString("yyyy-MM-dd")), 1);
+                        SCorBCommand command = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(task.DocumentNumber, doctime.ToString("yyyy-MM-dd")), 1);
                         if (string.IsNullOrEmpty(currentRegisterData.P1009))
                         {
                             command.P1009 = sparkSettings.CorrectionAddress.Value;
@@ -2431,7 +2431,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     }
                     else
                     {
-                        SCorBCommand command = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(null, StartDate.ToString("yyyy-MM-dd")), 1);
+                        SCorBCommand command = new SCorBCommand(p1054_Type, p1055_TaxationType, correctionFFD11Data, new P1174Tag(null, doctime.ToString("yyyy-MM-dd")), 1);
                         if (string.IsNullOrEmpty(currentRegisterData.P1009))
                         {
                             command.P1009 = sparkSettings.CorrectionAddress.Value;
@@ -2788,14 +2788,14 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     {
                         requestTestKM.SetMeasuredUnit(Numerator, Denominator);
                     }
-                    GetTestReqKMResult resultP2005 = _spark.GetTestReqKM(requestTestKM);
+                    GetTestReqKMResult testReqKMResult = _spark.GetTestReqKM(requestTestKM);
 
-                    CheckMarkingResult.OnlineValidationErrorDescription = resultP2005.Error;
-                    CheckMarkingResult.ItemProcessCode = Convert.ToInt32(resultP2005.p2005, 16);
-                    CheckMarkingResult.MarkingCodeType = Convert.ToInt32(resultP2005.p2100, 16);
-                    CheckMarkingResult.MarkingParseResult = Convert.ToInt32(resultP2005.p2105, 16);
-                    CheckMarkingResult.OnlineValidateResult = Convert.ToInt32(resultP2005.p2106, 16);
-                    CheckMarkingResult.ItemStatusCode = Convert.ToInt32(resultP2005.p2109, 16);
+                    CheckMarkingResult.OnlineValidationErrorDescription = testReqKMResult.Error;
+                    CheckMarkingResult.ItemProcessCode = Convert.ToInt32(testReqKMResult.p2005, 16);
+                    CheckMarkingResult.MarkingCodeType = Convert.ToInt32(testReqKMResult.p2100, 16);
+                    CheckMarkingResult.MarkingParseResult = Convert.ToInt32(testReqKMResult.p2105, 16);
+                    CheckMarkingResult.OnlineValidateResult = Convert.ToInt32(testReqKMResult.p2106, 16);
+                    CheckMarkingResult.ItemStatusCode = Convert.ToInt32(testReqKMResult.p2109, 16);
                 }
                 CheckMarkingResult.IsOnlineValidationError = false;
             });
