@@ -459,38 +459,38 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     // Подготавливаем запрос на регистрацию чека в ККТ, чек укомплектован в операционном дне.
                     uint p1055_TaxationType = 0;
                     var availableTaxationSystems = new List<uint>();
-                    var unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 0);
-                    if (unpackedTaxItems)
+                    var taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 0);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(0);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 1);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 1);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(1);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 2);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 2);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(2);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 3);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 3);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(3);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 4);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 4);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(4);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 5);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 5);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(5);
                     }
@@ -2349,38 +2349,38 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                     // Подготавливаем запрос на регистрацию чека в ККТ, чек укомплектован в операционном дне.
                     uint p1055_TaxationType = 0;
                     var availableTaxationSystems = new List<uint>();
-                    var unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 0);
-                    if (unpackedTaxItems)
+                    var taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 0);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(0);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 1);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 1);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(1);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 2);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 2);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(2);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 3);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 3);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(3);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 4);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 4);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(4);
                     }
 
-                    unpackedTaxItems = Utils.GetBit(currentRegisterData.P1062, 5);
-                    if (unpackedTaxItems)
+                    taxationSystemBit = Utils.GetBit(currentRegisterData.P1062, 5);
+                    if (taxationSystemBit)
                     {
                         availableTaxationSystems.Add(5);
                     }
