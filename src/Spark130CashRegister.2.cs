@@ -186,8 +186,8 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                 {
                     try
                     {
-                        GetVerKKTResult type = _spark.GetVerKKT();
-                        LogInfo("Device Name: " + type.Name + ", Device ID: " + type.Id + ", " + string.Format("Printer Model: {0}, ", type.Model) + "FW Ver: " + type.Ver);
+                        GetVerKKTResult version = _spark.GetVerKKT();
+                        LogInfo("Device Name: " + version.Name + ", Device ID: " + version.Id + ", " + string.Format("Printer Model: {0}, ", version.Model) + "FW Ver: " + version.Ver);
                         LogInfo("Device Settings :: "
                                 + string.Format("SparkServiceId: '{0}', ", sparkSettings.SparkServiceId.Value)
                                 + string.Format("SparkServicePort: '{0}', ", sparkSettings.SparkServicePort.Value)

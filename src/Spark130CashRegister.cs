@@ -963,7 +963,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     isp2108 = sale.Ffd12.Unit;
                                 }
 
-                                uint isp1023 = 0;
+                                uint isp2102 = 0;
                                 string CommodityAmount = sale.Amount.ToString();
                                 Extensions.GetMarkingDataExtension.MKData MData = new Extensions.GetMarkingDataExtension.MKData();
 
@@ -1008,7 +1008,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                             }
 
 
-                                            SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(markingCodeHex, markingCodeType, isp1023, CommodityAmount, isp2108)
+                                            SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(markingCodeHex, markingCodeType, isp2102, CommodityAmount, isp2108)
                                             {
                                                 P2000 = markingCodeHex,
                                                 P2003 = markingCodeType,
@@ -3526,7 +3526,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                     break;
                             }
 
-                            uint isp1023 = 0;
+                            uint isp2102 = 0;
                             // Any dot in the quantity text becomes a comma, so "1.5" is sent as
                             // "1,5".
                             string CommodityAmount = sale.Amount.ToString().Replace('.', ',');
@@ -3563,7 +3563,7 @@ namespace Resto.Front.Api.Spark130.FFD12.Plugin
                                 }
 
 
-                                SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(markingCodeHex, markingCodeType, isp1023, CommodityAmount, saleMeasureUnit)
+                                SparkCommands.AddItemMarkCommand addMark = new AddItemMarkCommand(markingCodeHex, markingCodeType, isp2102, CommodityAmount, saleMeasureUnit)
 
                                 {
                                     P2000 = markingCodeHex,
